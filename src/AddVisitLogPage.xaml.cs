@@ -12,7 +12,6 @@ using Xamarin.Essentials;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 
 namespace TordeNia
 {

@@ -1,8 +1,11 @@
+using System;
+using System.IO;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace TordeNia
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class App : Application
     {
         /// <summary>
@@ -10,16 +13,32 @@ namespace TordeNia
         /// </summary>
         public static string pstrDBFilePath;
 
+        /// <summary>
+        /// SQLite's native provider is initialised here, before MainPage is built, because MainPage
+        /// opens database connections when it appears.
+        /// </summary>
         public App()
         {
             this.InitializeComponent();
+
+            SQLitePCL.Batteries_V2.Init();
+
+            // Only the presence of the "licence" file in the personal folder counts; its contents
+            // are never read. The flag is set before MainPage exists.
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "licence")))
+            {
+                TordeNia.MainPage.blnFullVersion = true;
+            }
+            else
+            {
+                TordeNia.MainPage.blnFullVersion = false;
+            }
+
             this.MainPage = (Page) new NavigationPage((Page) new MainPage());
         }
 
-        public App(string strDBFilePath)
+        public App(string strDBFilePath) : this()
         {
-            this.InitializeComponent();
-            this.MainPage = (Page) new NavigationPage((Page) new MainPage());
             // Assigned only after MainPage is built, so MainPage's constructor still sees the
             // earlier value, which is null on first launch.
             App.pstrDBFilePath = strDBFilePath;
@@ -27,14 +46,17 @@ namespace TordeNia
 
         protected override void OnStart()
         {
+            // Handle when your app starts
         }
 
         protected override void OnSleep()
         {
+            // Handle when your app sleeps
         }
 
         protected override void OnResume()
         {
+            // Handle when your app resumes
         }
     }
 }

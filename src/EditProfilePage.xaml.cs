@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using System.Net.Http;
 using Net = System.Net;
 using TordeNia.Models;
-using TordeNia.Classes;
 
 namespace TordeNia
 {

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using TordeNia.Models;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 
 namespace TordeNia

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Maps;
 using Plugin.Geolocator;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using TordeNia.Models;
 
 namespace TordeNia
