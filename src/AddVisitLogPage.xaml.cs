@@ -188,7 +188,7 @@ namespace TordeNia
 
             // Only the log text is escaped; the year is sent as typed and an empty day or month is
             // sent as an empty value. replyTo is 0 unless the page was opened as a reply.
-            string strUploadURL = "https://app.sitelog.example/app/add-visit-log.php?user="
+            string strUploadURL = App.pstrServerUrl + "/app/add-visit-log.php?user="
                    + objUser.SessionID
                    + "&location=" + objBondLocation.Id
                    + "&visitLogText=" + Uri.EscapeDataString(txtVisitLogText.Text ?? "")
@@ -229,7 +229,7 @@ namespace TordeNia
                         // The header is added once per photo on the same WebClient; the whole loop
                         // runs inside one call, so nothing resets it between uploads.
                         Client.Headers.Add("Content-Type", "binary/octet-stream");
-                        byte[] result = Client.UploadFile("https://app.sitelog.example/app/upload.php?user="
+                        byte[] result = Client.UploadFile(App.pstrServerUrl + "/app/upload.php?user="
                      + objUser.SessionID + "&visit=" + strVisitPk, "POST", file.FullPath.ToString());
 
                         // Each upload reply uses the same "status,message" format; failure

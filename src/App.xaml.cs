@@ -14,6 +14,11 @@ namespace TordeNia
         public static string pstrDBFilePath;
 
         /// <summary>
+        /// The backend's base address; every backend address in the app is built from it.
+        /// </summary>
+        public static string pstrServerUrl = "https://app.filmsites.example";
+
+        /// <summary>
         /// SQLite's native provider is initialised here, before MainPage is built, because MainPage
         /// opens database connections when it appears.
         /// </summary>

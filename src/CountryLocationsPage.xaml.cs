@@ -43,7 +43,7 @@ namespace TordeNia
         {
             // The country Id goes into the query string; the posted values below are placeholders
             // the request sends alongside it.
-            string url = "https://app.filmsites.example/app/list-locations.php?requestType=country&key=" + CountryLocationsTabHolderPage.objSelectedCountry.Id;
+            string url = App.pstrServerUrl + "/app/list-locations.php?requestType=country&key=" + CountryLocationsTabHolderPage.objSelectedCountry.Id;
             WebClient client = new WebClient();
             Uri uri = new Uri(url);
             System.Collections.Specialized.NameValueCollection parameters = new System.Collections.Specialized.NameValueCollection();
@@ -85,7 +85,7 @@ namespace TordeNia
                     // far.
                     int intId = int.Parse(strResultLocation.Split(",")[0]);
                     string strTitle = WebUtility.HtmlDecode(strResultLocation.Split(",")[1]).Replace("<br/>", " ");
-                    string strThumbnail = "https://app.filmsites.example/photos/location/thumbnails/" + strResultLocation.Split(",")[2];
+                    string strThumbnail = App.pstrServerUrl + "/photos/location/thumbnails/" + strResultLocation.Split(",")[2];
                     string strArea = strResultLocation.Split(",")[3];
                     string strLat = strResultLocation.Split(",")[5];
                     string strLong = strResultLocation.Split(",")[6];

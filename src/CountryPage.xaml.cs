@@ -42,7 +42,7 @@ namespace TordeNia
         {
             WebClient client = new WebClient();
 
-            Uri uri = new Uri("https://app.filmsites.example/app/list-countries.php");
+            Uri uri = new Uri(App.pstrServerUrl + "/app/list-countries.php");
             System.Collections.Specialized.NameValueCollection postData = new System.Collections.Specialized.NameValueCollection
             {
                 { "GETVariableName1", "value1" },

@@ -227,7 +227,7 @@ namespace TordeNia
 
         private async System.Threading.Tasks.Task SendAccountDetails()
         {
-            string strURI = "https://api.example/app/update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID;
+            string strURI = App.pstrServerUrl + "/app/update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID;
 
             var streamContent = await client.GetStringAsync(strURI);
 

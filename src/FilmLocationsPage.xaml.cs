@@ -37,7 +37,7 @@ namespace TordeNia
 
         private void RefreshFilmList()
         {
-            var strUrl = "https://app.filmsite.example/app/list-locations.php?requestType=film&key=" + FilmLocationsTabHolderPage.objSelectedFilm.Id;
+            var strUrl = App.pstrServerUrl + "/app/list-locations.php?requestType=film&key=" + FilmLocationsTabHolderPage.objSelectedFilm.Id;
 
             // Create a new WebClient instance to perfom the async upload
             WebClient objWC = new WebClient();
@@ -83,7 +83,7 @@ namespace TordeNia
                     // later fields.
                     var intID = Int32.Parse(strLoc.Split(",")[0]);
                     var strTitle = System.Net.WebUtility.HtmlDecode(strLoc.Split(",")[1]).Replace("<br/>", " ");
-                    var strMainImage = "https://app.filmsite.example/photos/location/thumbnails/" + strLoc.Split(",")[2];
+                    var strMainImage = App.pstrServerUrl + "/photos/location/thumbnails/" + strLoc.Split(",")[2];
                     var strCityCountry = strLoc.Split(",")[3] + ", " + strLoc.Split(",")[4];
                     var strLat = strLoc.Split(",")[5];
                     var strLong = strLoc.Split(",")[6];

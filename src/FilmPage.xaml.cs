@@ -43,7 +43,7 @@ namespace TordeNia
         private void RefreshFilmList()
         {
             WebClient client = new WebClient();
-            Uri uri = new Uri("https://app.moviespots.example/app/list-films.php");
+            Uri uri = new Uri(App.pstrServerUrl + "/app/list-films.php");
             var values = new System.Collections.Specialized.NameValueCollection();
             values.Add("GETVariableName1", "value1");
             values.Add("GETVariableName2", "value2");

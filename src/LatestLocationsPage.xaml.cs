@@ -44,7 +44,7 @@ namespace TordeNia
         private void RefreshLocationList()
         {
 
-            var uri = "https://app.filmspots.example/app/list-latest-locations.php";
+            var uri = App.pstrServerUrl + "/app/list-latest-locations.php";
             WebClient client = new WebClient();
             Uri myUri = new Uri(uri);
             System.Collections.Specialized.NameValueCollection nvc = new System.Collections.Specialized.NameValueCollection();
@@ -88,7 +88,7 @@ namespace TordeNia
                     // catch below, dropping every later row.
                     int id = int.Parse(line.Split(",")[0]);
                     string title = System.Net.WebUtility.HtmlDecode(line.Split(",")[1]).Replace("<br/>", " ");
-                    string mainImage = "https://app.filmspots.example/photos/location/thumbnails/" + line.Split(",")[2];
+                    string mainImage = App.pstrServerUrl + "/photos/location/thumbnails/" + line.Split(",")[2];
                     string cityCountry = line.Split(",")[3] + ", " + line.Split(",")[4];
 
                     locations.Add(new BondLocation() { Id = id, Title = title, MainImage = mainImage, CityCountry = cityCountry });

@@ -107,7 +107,7 @@ namespace TordeNia
 
         private async Task GetLocationDetails()
         {
-            string strHtml = await client.GetStringAsync("https://app.locations-guide.example/app/display-location.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString());
+            string strHtml = await client.GetStringAsync(App.pstrServerUrl + "/app/display-location.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString());
 
             // The response is split on the literal "<LineEnd>\r\n", so the fields sit at indexes 1
             // to 8 and index 0 is never read. A response with fewer than nine pieces throws here
@@ -119,7 +119,7 @@ namespace TordeNia
             LocationDetailsTabHolderPage.objBondLocation.CityCountry = lstLocation[3];
             // The service returns only a file name, so the photo folder prefix is added here and
             // the cache stores the full URL.
-            LocationDetailsTabHolderPage.objBondLocation.MainImage = "https://app.locations-guide.example/photos/location/" + lstLocation[4];
+            LocationDetailsTabHolderPage.objBondLocation.MainImage = App.pstrServerUrl + "/photos/location/" + lstLocation[4];
             LocationDetailsTabHolderPage.objBondLocation.Films = lstLocation[5];
             LocationDetailsTabHolderPage.objBondLocation.Latitude = lstLocation[6];
             LocationDetailsTabHolderPage.objBondLocation.Longditude = lstLocation[7];

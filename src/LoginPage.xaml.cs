@@ -68,7 +68,7 @@ namespace TordeNia
         }
         private async System.Threading.Tasks.Task SendLoginDetails()
         {
-            string strContent = await client.GetStringAsync("https://app.example/app/login.php?&username=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text) + "");
+            string strContent = await client.GetStringAsync(App.pstrServerUrl + "/app/login.php?&username=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text) + "");
             List<string> strReturn = strContent.Split(',').ToList();
             if (strReturn[0] != "1")
             {
@@ -127,7 +127,7 @@ namespace TordeNia
         }
         private async System.Threading.Tasks.Task RequestResetPassword()
         {
-            string strContent = await client.GetStringAsync("https://app.example/app/request-password-reset.php?email=" + Uri.EscapeDataString(txtEmail.Text));
+            string strContent = await client.GetStringAsync(App.pstrServerUrl + "/app/request-password-reset.php?email=" + Uri.EscapeDataString(txtEmail.Text));
             List<string> strReturn = strContent.Split(',').ToList();
             if (strReturn[0] != "1")
             {

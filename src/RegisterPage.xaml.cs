@@ -143,7 +143,7 @@ namespace TordeNia
         private async Task SendRegistrationDetails()
         {
 
-            string result = await client.GetStringAsync("https://app.example/app/create_user.php?email=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text) + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text));
+            string result = await client.GetStringAsync(App.pstrServerUrl + "/app/create_user.php?email=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text) + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text));
             List<string> variables = result.Split(',').ToList();
 
             if (variables[0] != "1")

@@ -82,7 +82,7 @@ namespace TordeNia
 
             // Each value is escaped so characters such as "&", "=" or spaces in user text cannot
             // split or alter the query string. A null session or field is sent as an empty value.
-            string strURL = "https://app.filmsites.example/app/add-suggestion.php?user=" + Uri.EscapeDataString(objUser.SessionID ?? "") + "&title=" + Uri.EscapeDataString(txtTitle.Text ?? "") + "&country=" + Uri.EscapeDataString(txtCountry.Text ?? "") + "&city=" + Uri.EscapeDataString(txtCity.Text ?? "") + "&films=" + Uri.EscapeDataString(txtFilms.Text ?? "") + "&description=" + Uri.EscapeDataString(txtDescription.Text ?? "") + "&mapLink=" + Uri.EscapeDataString(txtMap.Text ?? "");
+            string strURL = App.pstrServerUrl + "/app/add-suggestion.php?user=" + Uri.EscapeDataString(objUser.SessionID ?? "") + "&title=" + Uri.EscapeDataString(txtTitle.Text ?? "") + "&country=" + Uri.EscapeDataString(txtCountry.Text ?? "") + "&city=" + Uri.EscapeDataString(txtCity.Text ?? "") + "&films=" + Uri.EscapeDataString(txtFilms.Text ?? "") + "&description=" + Uri.EscapeDataString(txtDescription.Text ?? "") + "&mapLink=" + Uri.EscapeDataString(txtMap.Text ?? "");
 
             var response = await client.GetStringAsync(strURL);
             List<string> APIResult = response.Split(new string[] { "," }, StringSplitOptions.None).ToList();

@@ -62,7 +62,7 @@ namespace TordeNia
 
         private async System.Threading.Tasks.Task GetVisitLogs()
         {
-            var result = await client.GetStringAsync("https://app.visitguide.example/app/display-visits.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+            var result = await client.GetStringAsync(App.pstrServerUrl + "/app/display-visits.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
 
             visitLogs.Clear();
 
@@ -138,7 +138,7 @@ namespace TordeNia
                             objVisitLogImage.Id = 0;
                             // The server sends only the file name, so the photo folder URL is put
                             // in front of it.
-                            objVisitLogImage.URL = "https://app.visitguide.example/photos/visit/" + rawFields[0];
+                            objVisitLogImage.URL = App.pstrServerUrl + "/photos/visit/" + rawFields[0];
                             objVisitLogImage.VisitLogFK = 0;
                             // Position label for the carousel, e.g. the second of three photos
                             // reads "2/3".
@@ -239,7 +239,7 @@ namespace TordeNia
             if (await DisplayAlert("Delete Visit Log?", "Are you sure you want to delete this Visit Log and any attached photos?" + Environment.NewLine + stringToDisplay, "Yes", "No"))
             {
 
-                var result = await client.GetStringAsync("https://app.visitguide.example/app/delete-visit-log.php?&key=" + clickedVisitLog.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+                var result = await client.GetStringAsync(App.pstrServerUrl + "/app/delete-visit-log.php?&key=" + clickedVisitLog.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
                 // The delete reply is "status,message": "0" means failure and the message is shown
                 // as the error. Any other status counts as success.
                 var returnFields = result.Split(',').ToList();

@@ -142,7 +142,7 @@ namespace TordeNia.Models
         public async Task GetAdDetails()
         {
             // URL path I created to return advertisement details
-            String strAdUrl = "https://app.filmsites.example/app/get-ads.php?key=";
+            String strAdUrl = App.pstrServerUrl + "/app/get-ads.php?key=";
             
             // Stores reslts of the array plus the URL from the web server
             String strAdUrlWithKey;
@@ -224,7 +224,7 @@ namespace TordeNia.Models
                 {
                     // The server sends only a file name; it is joined to the fixed adverts folder,
                     // so "a.png" becomes ".../app/ads/a.png".
-                    this.ImageHeaderPath = "https://app.filmsites.example/app/ads/" + lstAdResults[2];
+                    this.ImageHeaderPath = App.pstrServerUrl + "/app/ads/" + lstAdResults[2];
                 }
 
                 else

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using HeadlessHost;
+using SQLite;
+using Xamarin.Essentials;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TordeNia.Tests
+{
+    // One run of the app as the device starts it: a new SQLite file, `new App(path)` on the headless host.
+    public sealed class AppSession
+    {
+        public AppSession(bool blnOnline = true)
+        {
+            Host = Host.Start();
+            HeadlessDevice.SetOnline(blnOnline);
+            DBFilePath = Path.Combine(Path.GetTempPath(), "tordenia-" + Guid.NewGuid().ToString("N") + ".db3");
+            Restart();
+        }
+
+        public Host Host { get; }
+        public string DBFilePath { get; }
+        public App App { get; private set; }
+
+        // Starts the app again on the same SQLite file, as a device does on the next launch.
+        public void Restart()
+        {
+            App = Host.Run(() => new App(DBFilePath));
+            Host.Show(App);
+        }
+
+        public T Query<T>(Func<SQLiteConnection, T> query)
+        {
+            using (SQLiteConnection conn = new SQLiteConnection(DBFilePath))
+            {
+                return query(conn);
+            }
+        }
+
+        // Waits until the screen holds the text; fails with the screen otherwise.
+        public string WaitForScreen(string strText, int intTimeoutMs = 10000)
+        {
+            Assert.True(Host.WaitFor(() => Host.Screen().Contains(strText), intTimeoutMs), "Waited for \"" + strText + "\" on:\n" + Host.Screen());
+            return Host.Screen();
+        }
+    }
+}
