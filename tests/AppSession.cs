@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using HeadlessHost;
 using SQLite;
 using Xamarin.Essentials;
@@ -12,13 +13,19 @@ namespace TordeNia.Tests
     // One run of the app as the device starts it: a new SQLite file, `new App(path)` on the headless host.
     public sealed class AppSession
     {
+        // The backend stand-in, started once on a free 127.0.0.1 port; its state is shared by the tests.
+        private static readonly (Microsoft.AspNetCore.Builder.WebApplication objApp, Backend.State objState) objServer = Backend.Server.Start(0);
+
         public AppSession(bool blnOnline = true)
         {
             Host = Host.Start();
+            App.pstrServerUrl = objServer.objApp.Urls.First();
             HeadlessDevice.SetOnline(blnOnline);
             DBFilePath = Path.Combine(Path.GetTempPath(), "tordenia-" + Guid.NewGuid().ToString("N") + ".db3");
             Restart();
         }
+
+        public static Backend.State Server => objServer.objState;
 
         public Host Host { get; }
         public string DBFilePath { get; }

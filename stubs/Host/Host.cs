@@ -301,6 +301,13 @@ namespace HeadlessHost
             Run(() => objList.SelectedItem = objItem);
         }
 
+        // The user taps the list row that shows the text.
+        public void SelectRow(string strText)
+        {
+            TextCell objCell = Find<TextCell>(objFound => objFound.Text == strText);
+            Select((ListView)objCell.Parent, objCell.BindingContext);
+        }
+
         public void Select(Picker objPicker, int intIndex)
         {
             Run(() => objPicker.SelectedIndex = intIndex);

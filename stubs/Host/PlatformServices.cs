@@ -180,10 +180,9 @@ namespace HeadlessHost
             return objHttpClient.GetStreamAsync(uri, cancellationToken);
         }
 
-        // There is no isolated storage; image caching, which would use it, needs a renderer.
         public IIsolatedStorageFile GetUserStoreForApplication()
         {
-            return null;
+            return new UserStore();
         }
 
         public void OpenUriAction(Uri uri)
@@ -211,6 +210,48 @@ namespace HeadlessHost
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {
             return new SizeRequest(new Size(40, 20));
+        }
+    }
+
+    // The app's own storage, where Xamarin.Forms caches downloaded images: a folder under the temp folder.
+    internal sealed class UserStore : IIsolatedStorageFile
+    {
+        private static readonly string strRoot = Path.Combine(Path.GetTempPath(), "tordenia-store");
+
+        private static string Full(string strPath)
+        {
+            return Path.Combine(strRoot, strPath);
+        }
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            Directory.CreateDirectory(Full(path));
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path)
+        {
+            return Task.FromResult(Directory.Exists(Full(path)));
+        }
+
+        public Task<bool> GetFileExistsAsync(string path)
+        {
+            return Task.FromResult(File.Exists(Full(path)));
+        }
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+        {
+            return Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+        {
+            return OpenFileAsync(path, mode, access, FileShare.Read);
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
         }
     }
 
