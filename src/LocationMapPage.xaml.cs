@@ -172,6 +172,8 @@ namespace TordeNia
             // The span is 5/160 of a degree, about 0.031 degrees of latitude and of longitude,
             // which gives a close zoom on the pin.
             MapSpan mapSpan = new MapSpan(position, 5 / 160d, 5 / 160d);
+            // MoveMap runs on every appearance, so the earlier pin is removed first.
+            locationsMap.Pins.Clear();
             locationsMap.Pins.Add(pin);
             locationsMap.MoveToRegion(mapSpan);
         }

@@ -20,7 +20,7 @@ namespace TordeNia.Tests
         {
             Host = Host.Start();
             App.pstrServerUrl = objServer.objApp.Urls.First();
-            HeadlessDevice.SetOnline(blnOnline);
+            Host.Run(() => HeadlessDevice.SetOnline(blnOnline));
             DBFilePath = Path.Combine(Path.GetTempPath(), "tordenia-" + Guid.NewGuid().ToString("N") + ".db3");
             Restart();
         }
@@ -44,6 +44,13 @@ namespace TordeNia.Tests
             {
                 return query(conn);
             }
+        }
+
+        // Waits until a label starting with the text is shown, and returns it.
+        public Xamarin.Forms.Label Label(string strStartsWith)
+        {
+            WaitForScreen("Label: " + strStartsWith);
+            return Host.Label(strStartsWith);
         }
 
         // Waits until the screen holds the text; fails with the screen otherwise.

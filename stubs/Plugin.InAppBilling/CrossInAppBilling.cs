@@ -1,6 +1,6 @@
 // Stand-in for the billing service (Plugin.InAppBilling), which no registry here serves and which is
-// not rebuilt. It answers unpaid: it holds no purchase, and PurchaseAsync buys nothing. Only a test's
-// own call to RecordPurchase may record one. Its one product, "full_version", has a localised price.
+// not rebuilt. It answers unpaid: it holds no purchase, and PurchaseAsync buys nothing. Its one
+// product, "full_version", has a localised price.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,8 +43,6 @@ namespace Plugin.InAppBilling
 
     public class InAppBillingImplementation
     {
-        private readonly List<InAppBillingPurchase> lstPurchases = new List<InAppBillingPurchase>();
-
         public Task<bool> ConnectAsync(bool blnEnablePendingPurchases = true)
         {
             return Task.FromResult(true);
@@ -64,7 +62,7 @@ namespace Plugin.InAppBilling
 
         public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
         {
-            return Task.FromResult<IEnumerable<InAppBillingPurchase>>(lstPurchases.ToList());
+            return Task.FromResult<IEnumerable<InAppBillingPurchase>>(new List<InAppBillingPurchase>());
         }
 
         // The user is never charged here, so no purchase comes back.
@@ -75,13 +73,7 @@ namespace Plugin.InAppBilling
 
         public Task<bool> AcknowledgePurchaseAsync(string strPurchaseToken)
         {
-            return Task.FromResult(lstPurchases.Any(objPurchase => objPurchase.PurchaseToken == strPurchaseToken));
-        }
-
-        // For a test's own call only: records a purchase as the store would after a payment.
-        public void RecordPurchase(string strProductId)
-        {
-            lstPurchases.Add(new InAppBillingPurchase { ProductId = strProductId, State = PurchaseState.Purchased, PurchaseToken = Guid.NewGuid().ToString() });
+            return Task.FromResult(false);
         }
     }
 
