@@ -34,6 +34,8 @@ namespace TordeNia.Tests
         // Starts the app again on the same SQLite file, as a device does on the next launch.
         public void Restart()
         {
+            // A new process starts with no session user; the tests share one process.
+            LocationDetailsTabHolderPage.objCurrentUser = new Models.UserAccount();
             App = Host.Run(() => new App(DBFilePath));
             Host.Show(App);
         }
@@ -44,6 +46,23 @@ namespace TordeNia.Tests
             {
                 return query(conn);
             }
+        }
+
+        // A new account on the backend, logged in through the Login tab; returns its e-mail.
+        public string LogIn(bool blnRemember = false)
+        {
+            string strEmail = "agent" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@mi6.example";
+            lock (Server)
+            {
+                Server.Users.Add(new Backend.User { Email = strEmail, Password = "Secret007", DisplayName = "Agent" });
+            }
+            Host.Toolbar("Login/Register");
+            Host.Type(Host.Entry("E-mail Address"), strEmail);
+            Host.Type(Host.Entry("Password"), "Secret007");
+            Host.Check(Host.Find<Xamarin.Forms.CheckBox>(), blnRemember);
+            Host.Click(Host.Button("Login"));
+            WaitForScreen("Logout");
+            return strEmail;
         }
 
         // Waits until a label starting with the text is shown, and returns it.

@@ -22,7 +22,7 @@ namespace HeadlessHost
 
         public override string ToString()
         {
-            return Title + ": " + Message + " [" + Accept + (Cancel == null ? "" : " / " + Cancel) + "]";
+            return Title + ": " + Message + " [" + string.Join(" / ", new[] { Accept, Cancel }.Where(strButton => strButton != null)) + "]";
         }
     }
 
@@ -36,6 +36,8 @@ namespace HeadlessHost
         {
             MainThread = new MainThread();
             Device.PlatformServices = new HeadlessPlatformServices(MainThread);
+            Device.Info = new HeadlessDeviceInfo();
+            Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (objPage, objArgs) =>
             {
@@ -136,10 +138,15 @@ namespace HeadlessHost
             objPage.SendAppearing();
         }
 
-        // Marks the page and the pages it holds as having a platform, as renderers do, and lays it out.
+        // Marks the page and every element in it, now and later, as having a platform, as renderers
+        // do, and lays it out on the screen.
         private void Enable(Page objPage)
         {
-            objPage.IsPlatformEnabled = true;
+            if (!objPage.IsPlatformEnabled)
+            {
+                objPage.DescendantAdded += (s, e) => EnableView(e.Element);
+            }
+            EnableView(objPage);
             objPage.Layout(new Rectangle(Point.Zero, ScreenSize));
             foreach (Page objChild in ((IElementController)objPage).LogicalChildren.OfType<Page>())
             {
@@ -158,6 +165,18 @@ namespace HeadlessHost
                     e.Page.SendDisappearing();
                     objNavigationPage.CurrentPage.SendAppearing();
                 };
+            }
+        }
+
+        private static void EnableView(Element objElement)
+        {
+            if (objElement is VisualElement objVisual)
+            {
+                objVisual.IsPlatformEnabled = true;
+            }
+            foreach (Element objChild in ((IElementController)objElement).LogicalChildren)
+            {
+                EnableView(objChild);
             }
         }
 
@@ -304,6 +323,7 @@ namespace HeadlessHost
         // The user taps the list row that shows the text.
         public void SelectRow(string strText)
         {
+            WaitFor(() => Elements().OfType<TextCell>().Any(objFound => objFound.Text == strText));
             TextCell objCell = Find<TextCell>(objFound => objFound.Text == strText);
             Select((ListView)objCell.Parent, objCell.BindingContext);
         }

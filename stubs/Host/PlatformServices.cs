@@ -255,6 +255,14 @@ namespace HeadlessHost
         }
     }
 
+    // A phone screen in portrait, at Android's medium density.
+    internal sealed class HeadlessDeviceInfo : DeviceInfo
+    {
+        public override Size PixelScreenSize => new Size(360, 640);
+        public override Size ScaledScreenSize => new Size(360, 640);
+        public override double ScalingFactor => 1;
+    }
+
     internal sealed class SystemResourcesProvider : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources()
