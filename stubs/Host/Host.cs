@@ -323,9 +323,20 @@ namespace HeadlessHost
         // The user taps the list row that shows the text.
         public void SelectRow(string strText)
         {
-            WaitFor(() => Elements().OfType<TextCell>().Any(objFound => objFound.Text == strText));
-            TextCell objCell = Find<TextCell>(objFound => objFound.Text == strText);
-            Select((ListView)objCell.Parent, objCell.BindingContext);
+            // Found and tapped in one step, as a list that reloads replaces its rows.
+            bool blnTapped = WaitFor(() =>
+            {
+                TextCell objCell = Elements().OfType<TextCell>().FirstOrDefault(objFound => objFound.Text == strText);
+                if (objCell != null)
+                {
+                    ((ListView)objCell.Parent).SelectedItem = objCell.BindingContext;
+                }
+                return objCell != null;
+            });
+            if (!blnTapped)
+            {
+                throw new InvalidOperationException("No row " + strText + " on the screen:\n" + Screen());
+            }
         }
 
         public void Select(Picker objPicker, int intIndex)

@@ -1,0 +1,63 @@
+using System.IO;
+using System.Linq;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace TordeNia.Tests
+{
+    // The rules the jobs rest on, beyond each job's own path.
+    public class RuleTests
+    {
+        [Fact]
+        public void VisitLogFormRefusesAnEmptyLogAndTakesNoMoreThanSixPhotos()
+        {
+            AppSession objSession = new AppSession();
+            objSession.LogIn();
+            objSession.Host.SelectTab("Latest");
+            objSession.Host.SelectRow("Glen Etive");
+            objSession.WaitForScreen("Tabs: [Details]");
+            objSession.Host.Toolbar("Log Visit");
+
+            objSession.Host.Click(objSession.Host.Button("Submit"));
+            objSession.WaitForScreen("Label: Please enter visit log text or the date you visited the location");
+
+            Image objAdd = objSession.Host.Find<Image>(objImage => (objImage.Source as FileImageSource)?.File == "choose_image.png");
+            for (int intPhoto = 0; intPhoto < 6; intPhoto++)
+            {
+                string strPath = Path.GetTempFileName();
+                objSession.Host.Run(() => HeadlessDevice.HandPhoto(strPath));
+                objSession.Host.Tap(objAdd);
+            }
+            Assert.Equal(6, objSession.Host.Elements().OfType<ImageButton>().Count());
+            Assert.False(objSession.Host.Run(() => objAdd.IsVisible));
+
+            // Removing one shows the add button again; with no photo left on the device, the pick
+            // is a cancel and adds nothing.
+            objSession.Host.Click(objSession.Host.Elements().OfType<ImageButton>().First());
+            Assert.True(objSession.Host.WaitFor(() => objAdd.IsVisible));
+            objSession.Host.Tap(objAdd);
+            Assert.Equal(5, objSession.Host.Elements().OfType<ImageButton>().Count());
+        }
+
+        [Fact]
+        public void OfflineTheSubmitButtonsAreDisabledAndListTapsAreIgnored()
+        {
+            AppSession objSession = new AppSession();
+            objSession.LogIn();
+            objSession.Host.Toolbar("Add Location");
+            Button objSubmit = objSession.Host.Button("Submit");
+
+            objSession.Host.Run(() => HeadlessDevice.SetOnline(false));
+            Assert.False(objSubmit.IsEnabled);
+            objSession.WaitForScreen("Label: You are currently offline");
+            objSession.Host.Run(() => HeadlessDevice.SetOnline(true));
+            Assert.True(objSubmit.IsEnabled);
+
+            objSession.Host.GoBack();
+            objSession.Host.Run(() => HeadlessDevice.SetOnline(false));
+            objSession.Host.SelectRow("Skyfall");
+            Assert.StartsWith("== NavigationPage > MainPage > Movies", objSession.Host.Screen());
+        }
+    }
+}
