@@ -1,7 +1,4 @@
 using System.Linq;
-using TordeNia.Models;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xunit;
 
