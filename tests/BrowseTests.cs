@@ -78,6 +78,10 @@ namespace TordeNia.Tests
             Map objMap = objSession.Host.Find<Map>();
             Assert.Equal("Furka Pass", objMap.Pins.Single().Label);
             Assert.Equal((46.8, 8.2, 2.0, 4.0), (objMap.VisibleRegion.Center.Latitude, objMap.VisibleRegion.Center.Longitude, objMap.VisibleRegion.LatitudeDegrees, objMap.VisibleRegion.LongitudeDegrees));
+            // The pin's info window opens the location's details.
+            Assert.True(objSession.Host.Run(() => objMap.Pins.Single().SendInfoWindowClick()));
+            objSession.WaitForScreen("Label: Obergoms, Switzerland");
+            objSession.Host.GoBack();
 
             objSession.Host.GoBack();
             objSession.Host.SelectRow("Jamaica");

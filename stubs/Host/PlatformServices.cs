@@ -29,9 +29,6 @@ namespace HeadlessHost
 
         public bool IsCurrent => Thread.CurrentThread == objThread;
 
-        // Exceptions that escaped the app's handlers, as a device would report them.
-        public ConcurrentQueue<Exception> Errors { get; } = new ConcurrentQueue<Exception>();
-
         public override void Post(SendOrPostCallback callback, object state)
         {
             lstQueue.Add(() => callback(state));
@@ -82,7 +79,6 @@ namespace HeadlessHost
                 }
                 catch (Exception ex)
                 {
-                    Errors.Enqueue(ex);
                     Console.Error.WriteLine("Unhandled on the main thread: " + ex);
                 }
             }

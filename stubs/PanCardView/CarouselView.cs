@@ -32,8 +32,6 @@ namespace PanCardView
 
         public int SelectedIndex { get; private set; }
 
-        public View CurrentView => objCurrentView;
-
         // Replaces the shown view with the one built for the item at the given index; an index
         // outside the items leaves the current item shown.
         public void ShowItem(int intIndex)

@@ -15,17 +15,13 @@ namespace Plugin.Geolocator
 {
     public class GeolocatorImplementation
     {
-        public bool IsListening { get; private set; }
-
         public Task<bool> StartListeningAsync(TimeSpan minimumTime, double dblMinimumDistance, bool blnIncludeHeading = false, ListenerSettings objListenerSettings = null)
         {
-            IsListening = true;
             return Task.FromResult(true);
         }
 
         public Task<bool> StopListeningAsync()
         {
-            IsListening = false;
             return Task.FromResult(true);
         }
     }

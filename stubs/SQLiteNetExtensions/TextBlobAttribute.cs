@@ -9,12 +9,9 @@ namespace SQLiteNetExtensions.Attributes
     [AttributeUsage(AttributeTargets.Property)]
     public class TextBlobAttribute : IgnoreAttribute
     {
+        // The name of the text property that would hold the serialised value; nothing here fills it.
         public TextBlobAttribute(string textProperty)
         {
-            TextProperty = textProperty;
         }
-
-        // The name of the text property that holds the serialised value.
-        public string TextProperty { get; }
     }
 }
