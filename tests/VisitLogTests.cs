@@ -144,8 +144,14 @@ namespace TordeNia.Tests
             objSession.Host.SelectTab("Comments");
             objSession.WaitForScreen("Label: Rained all day.");
 
+            // Answered No, the log stays.
+            objSession.Host.AcceptAlerts = false;
             objSession.Host.Tap(ImageOf(objSession, "delete.png"));
+            objSession.WaitForScreen("Last alert: Delete Visit Log?");
+            objSession.Host.AcceptAlerts = true;
+            Assert.Contains(AppSession.Server.VisitLogs, objLog => objLog.Id == 900);
 
+            objSession.Host.Tap(ImageOf(objSession, "delete.png"));
             objSession.WaitForScreen("Last alert: Visit Log Deleted");
             Assert.Equal("Delete Visit Log?", objSession.Host.Alerts[objSession.Host.Alerts.Count - 2].Title);
             Assert.DoesNotContain(AppSession.Server.VisitLogs, objLog => objLog.Id == 900);

@@ -55,7 +55,7 @@ namespace HeadlessHost
         public bool AcceptAlerts { get; set; } = true;
 
         // The screen's size in device-independent units.
-        public Size ScreenSize { get; set; } = new Size(360, 640);
+        private static readonly Size ScreenSize = new Size(360, 640);
 
         // Starts the host once per process, as the platform is started once.
         public static Host Start()
