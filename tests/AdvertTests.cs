@@ -13,6 +13,16 @@ namespace TordeNia.Tests
             return objSession.Query(conn => conn.Query<Setting>("select * from Setting where Name = 'Ad Offset'").Single().SettingValue);
         }
 
+        // Moves the banner on to the unlock advert, the third, and returns its text.
+        private static Label ShowUnlockAdvert(AppSession objSession)
+        {
+            objSession.WaitForScreen("Label: Bond In Motion");
+            objSession.Host.SelectTab("Countries");
+            objSession.WaitForScreen("Label: Guided tours of the Alps");
+            objSession.Host.SelectTab("Latest");
+            return objSession.Label("Upgrade to the full version for");
+        }
+
         [Fact]
         public void BannerShowsEachAdvertInTurnAndStoresTheOffsetBackToZeroAfterTheLast()
         {
@@ -46,11 +56,7 @@ namespace TordeNia.Tests
             objSession.Host.Tap((View)objHeader.Parent);
             Assert.Equal("https://cars.example/bond", objSession.Host.Run(() => HeadlessDevice.OpenedUris.Last()));
 
-            objSession.Host.SelectTab("Countries");
-            objSession.WaitForScreen("Label: Guided tours of the Alps");
-            objSession.Host.SelectTab("Latest");
-            Label objUnlock = objSession.Label("Upgrade to the full version for");
-            objSession.Host.Tap((View)objUnlock.Parent);
+            objSession.Host.Tap((View)ShowUnlockAdvert(objSession).Parent);
             objSession.WaitForScreen("== NavigationPage > PurchaseFullVersionPage");
         }
 
@@ -58,11 +64,7 @@ namespace TordeNia.Tests
         public void PurchasePageShowsThePriceAndTheUnpaidPurchaseLeavesTheBanner()
         {
             AppSession objSession = new AppSession();
-            objSession.WaitForScreen("Label: Bond In Motion");
-            objSession.Host.SelectTab("Countries");
-            objSession.WaitForScreen("Label: Guided tours of the Alps");
-            objSession.Host.SelectTab("Latest");
-            objSession.Host.Tap((View)objSession.Label("Upgrade to the full version for").Parent);
+            objSession.Host.Tap((View)ShowUnlockAdvert(objSession).Parent);
 
             Button objUpgrade = objSession.Host.Button("Upgrade To Full Version (£1.99)");
             objSession.Host.Click(objUpgrade);
