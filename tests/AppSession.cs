@@ -20,25 +20,22 @@ namespace TordeNia.Tests
         {
             Host = Host.Start();
             App.pstrServerUrl = objServer.objApp.Urls.First();
-            Host.Run(() => HeadlessDevice.SetOnline(blnOnline));
+            Host.Run(() =>
+            {
+                // The tests share one process; the earlier app's pages would otherwise hear this change.
+                HeadlessDevice.EndApp();
+                HeadlessDevice.SetOnline(blnOnline);
+            });
             DBFilePath = Path.Combine(Path.GetTempPath(), "tordenia-" + Guid.NewGuid().ToString("N") + ".db3");
-            Restart();
+            // A new process starts with no session user; the tests share one process.
+            LocationDetailsTabHolderPage.objCurrentUser = new Models.UserAccount();
+            Host.Show(Host.Run(() => new App(DBFilePath)));
         }
 
         public static Backend.State Server => objServer.objState;
 
         public Host Host { get; }
         public string DBFilePath { get; }
-        public App App { get; private set; }
-
-        // Starts the app again on the same SQLite file, as a device does on the next launch.
-        public void Restart()
-        {
-            // A new process starts with no session user; the tests share one process.
-            LocationDetailsTabHolderPage.objCurrentUser = new Models.UserAccount();
-            App = Host.Run(() => new App(DBFilePath));
-            Host.Show(App);
-        }
 
         public T Query<T>(Func<SQLiteConnection, T> query)
         {

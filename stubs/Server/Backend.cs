@@ -163,13 +163,12 @@ namespace Backend
 
         private static void Map(WebApplication objApp, State objState)
         {
-            object objLock = new object();
-            // Every reply is plain text, computed under one lock from the state.
+            // Every reply is plain text, computed from the state under its lock, which tests take too.
             void Reply(string strPath, Func<HttpContext, string> fnReply)
             {
                 objApp.Map("/app/" + strPath, (HttpContext objContext) =>
                 {
-                    lock (objLock)
+                    lock (objState)
                     {
                         return Results.Text(fnReply(objContext));
                     }
@@ -349,7 +348,7 @@ namespace Backend
             {
                 IFormCollection objForm = await objContext.Request.ReadFormAsync();
                 IFormFile objFile = objForm.Files["file"];
-                lock (objLock)
+                lock (objState)
                 {
                     string strEmail = SessionUser(objState, Query(objContext, "user"));
                     VisitLog objLog = objState.VisitLogs.FirstOrDefault(objFound => objFound.Id.ToString() == Query(objContext, "visit"));

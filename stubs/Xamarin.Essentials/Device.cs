@@ -46,6 +46,11 @@ namespace Xamarin.Essentials
         {
             ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess));
         }
+
+        internal static void RemoveListeners()
+        {
+            ConnectivityChanged = null;
+        }
     }
 
     public static class Launcher
@@ -145,6 +150,12 @@ namespace Xamarin.Essentials
                 NetworkAccess = access;
                 Connectivity.OnConnectivityChanged();
             }
+        }
+
+        // The app's process has ended: none of its pages listens for connectivity changes any more.
+        public static void EndApp()
+        {
+            Connectivity.RemoveListeners();
         }
 
         // Hands the device a photo file, which the next pick or capture returns.
