@@ -34,8 +34,8 @@ namespace HeadlessHost
 
         private Host()
         {
-            MainThread = new MainThread();
-            Device.PlatformServices = new HeadlessPlatformServices(MainThread);
+            objMainThread = new MainThread();
+            Device.PlatformServices = new HeadlessPlatformServices(objMainThread);
             Device.Info = new HeadlessDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
@@ -44,11 +44,11 @@ namespace HeadlessHost
                 Alerts.Add(new Alert { Title = objArgs.Title, Message = objArgs.Message, Accept = objArgs.Accept, Cancel = objArgs.Cancel });
                 // The user reads the alert and answers it after the current event has finished.
                 bool blnAnswer = AcceptAlerts;
-                MainThread.Post(state => objArgs.SetResult(blnAnswer), null);
+                objMainThread.Post(state => objArgs.SetResult(blnAnswer), null);
             });
         }
 
-        public MainThread MainThread { get; }
+        private readonly MainThread objMainThread;
 
         // Each alert shown, oldest first; alerts are accepted unless this is false.
         public List<Alert> Alerts { get; } = new List<Alert>();
@@ -65,13 +65,13 @@ namespace HeadlessHost
 
         public void Run(Action action)
         {
-            MainThread.Run(action);
+            objMainThread.Run(action);
         }
 
         public T Run<T>(Func<T> function)
         {
             T objResult = default(T);
-            MainThread.Run(() => objResult = function());
+            objMainThread.Run(() => objResult = function());
             return objResult;
         }
 
@@ -269,21 +269,13 @@ namespace HeadlessHost
             });
         }
 
-        public void Click(Button objButton)
+        // A click on a Button or an ImageButton.
+        public void Click(VisualElement objButton)
         {
             Run(() =>
             {
                 RequireUsable(objButton);
-                objButton.SendClicked();
-            });
-        }
-
-        public void Click(ImageButton objButton)
-        {
-            Run(() =>
-            {
-                RequireUsable(objButton);
-                objButton.SendClicked();
+                ((IButtonController)objButton).SendClicked();
             });
         }
 
@@ -313,11 +305,6 @@ namespace HeadlessHost
                 RequireUsable(objInput);
                 objInput.Text = strText;
             });
-        }
-
-        public void Select(ListView objList, object objItem)
-        {
-            Run(() => objList.SelectedItem = objItem);
         }
 
         // The user taps the list row that shows the text.
@@ -399,15 +386,12 @@ namespace HeadlessHost
                 {
                     sbScreen.AppendLine("Tabs: " + string.Join(" | ", objTabs.Children.Select(objTab => objTab == objTabs.CurrentPage ? "[" + objTab.Title + "]" : objTab.Title)));
                 }
-                List<string> lstTools = lstPages.SelectMany(objPage => objPage.ToolbarItems)
-                    .Select(objTool => (objTool.Text ?? (objTool.IconImageSource as FileImageSource)?.File) + (objTool.IsEnabled ? "" : " (disabled)")).ToList();
+                List<string> lstTools = ToolbarItems().Select(objTool => (objTool.Text ?? (objTool.IconImageSource as FileImageSource)?.File) + (objTool.IsEnabled ? "" : " (disabled)")).ToList();
                 if (lstTools.Count > 0)
                 {
                     sbScreen.AppendLine("Toolbar: " + string.Join(" | ", lstTools));
                 }
-                List<Element> lstElements = new List<Element>();
-                Collect(lstPages.Last(), lstElements);
-                foreach (Element objElement in lstElements)
+                foreach (Element objElement in Elements())
                 {
                     string strLine = Describe(objElement);
                     if (strLine != null)
