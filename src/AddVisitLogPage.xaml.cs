@@ -251,16 +251,6 @@ namespace TordeNia
                     pbPhotoUpload.IsVisible = false;
                     lblFileUpload.IsVisible = false;
                 }
-                // Controls are re-enabled only on this branch; when the service rejects the log,
-                // the form stays disabled.
-                blnAllowRemoveImage = true;
-
-                btnSubmitVisitLog.IsEnabled = true;
-                btnClearForm.IsEnabled = true;
-                pkrVisitDay.IsEnabled = true;
-                pkrVisitMonth.IsEnabled = true;
-                txtVisitYear.IsEnabled = true;
-                txtVisitLogText.IsEnabled = true;
                 if (imageUploadErrors != "")
                 {
                     lblErrorMessages.Text = imageUploadErrors;
@@ -275,6 +265,15 @@ namespace TordeNia
                     await Navigation.PopAsync();
                 }
             }
+            // Controls are re-enabled whether the service accepted or rejected the log.
+            blnAllowRemoveImage = true;
+
+            btnSubmitVisitLog.IsEnabled = true;
+            btnClearForm.IsEnabled = true;
+            pkrVisitDay.IsEnabled = true;
+            pkrVisitMonth.IsEnabled = true;
+            txtVisitYear.IsEnabled = true;
+            txtVisitLogText.IsEnabled = true;
         }
 
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)

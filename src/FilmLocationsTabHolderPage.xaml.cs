@@ -136,7 +136,7 @@ namespace TordeNia
         private void TbiTwitterFollow_OnClick(object sender, EventArgs e)
         {
             // The launch task is discarded and not awaited.
-            _ = Launcher.OpenAsync("https://twitter.com/ScreenSpotsDemo");
+            _ = Launcher.OpenAsync("https://twitter.com/example_account");
         }
 
         void TbiProfile_Clicked(object sender, EventArgs e)

@@ -211,10 +211,13 @@ namespace TordeNia
             }            
         }
 
-        private void TapGestureRecognizer_Tapped(object sender, System.EventArgs e)
+        private async void TapGestureRecognizer_Tapped(object sender, System.EventArgs e)
         {
             Image clickedImage = (Image)sender;
-            Navigation.PushAsync(new ImageViewerPage(clickedImage));
+            // The flag is cleared while the viewer is pushed, so the holder keeps its location.
+            LocationDetailsTabHolderPage.blnRunOnDisappearingCode = false;
+            await Navigation.PushAsync(new ImageViewerPage(clickedImage));
+            LocationDetailsTabHolderPage.blnRunOnDisappearingCode = true;
         }
 
         private async void BtnDeleteLog_Clicked(object sender, System.EventArgs e)
@@ -297,7 +300,7 @@ namespace TordeNia
             }
         }
 
-        private void BannerAd_Tapped(object sender, System.EventArgs e)
+        private async void BannerAd_Tapped(object sender, System.EventArgs e)
         {
             if (MainPage.objNetConnection.CheckNetConnection() && MainPage.objAdvert.Link != "")
             {
@@ -309,7 +312,9 @@ namespace TordeNia
                 }
                 else
                 {
-                    Navigation.PushAsync(new PurchaseFullVersionPage());
+                    LocationDetailsTabHolderPage.blnRunOnDisappearingCode = false;
+                    await Navigation.PushAsync(new PurchaseFullVersionPage());
+                    LocationDetailsTabHolderPage.blnRunOnDisappearingCode = true;
                 }
             }
         }

@@ -76,12 +76,17 @@ namespace TordeNia.Tests
         }
 
         [Fact]
-        public void TwitterItemAsksTheDeviceToOpenTheAccount()
+        public void TwitterItemAsksTheDeviceToOpenTheAccountFromTheMainAndFilmPages()
         {
             AppSession objSession = new AppSession();
 
             objSession.Host.Toolbar("twitter.png");
 
+            Assert.Equal("https://twitter.com/example_account", objSession.Host.Run(() => HeadlessDevice.OpenedUris.Last()));
+            objSession.WaitForScreen("Row: Skyfall");
+            objSession.Host.SelectRow("Skyfall");
+            objSession.WaitForScreen("Skyfall locations");
+            objSession.Host.Toolbar("twitter.png");
             Assert.Equal("https://twitter.com/example_account", objSession.Host.Run(() => HeadlessDevice.OpenedUris.Last()));
         }
 

@@ -32,12 +32,10 @@ namespace TordeNia.Tests
             Assert.Contains("Image: " + App.pstrServerUrl + "/photos/location/furka.jpg", strScreen);
             Assert.Equal("Furka Pass", objSession.Query(conn => conn.Query<CurrentBondLocation>("select * from CurrentBondLocation where CurrentBondLocationPK = 1").Single().Title));
 
-            // A photo opened from the Comments tab leaves the tabs, which forget the location; off
-            // line, coming back restores it from the cache.
-            objSession.Host.SelectTab("Comments");
-            objSession.WaitForScreen("Label: 1/2");
-            objSession.Host.Tap(objSession.Host.Find<Image>(objImage => objImage.Source is UriImageSource objUri && objUri.Uri.ToString().EndsWith("furka-1.jpg")));
-            objSession.WaitForScreen("ImageViewerPage");
+            // The Login/Register item leaves the tabs, which forget the location; off line, coming
+            // back restores it from the cache.
+            objSession.Host.Toolbar("Login/Register");
+            objSession.WaitForScreen("LoginRegisterPage");
             objSession.Host.Run(() => HeadlessDevice.SetOnline(false));
             objSession.Host.GoBack();
             objSession.Host.SelectTab("Details");

@@ -10,10 +10,10 @@ namespace TordeNia.Tests
     public class RuleTests
     {
         [Fact]
-        public void VisitLogFormRefusesAnEmptyLogAndTakesNoMoreThanSixPhotos()
+        public void VisitLogFormRefusesAnEmptyLogTakesNoMoreThanSixPhotosAndStaysUsableWhenTheServiceRefuses()
         {
             AppSession objSession = new AppSession();
-            objSession.LogIn();
+            string strEmail = objSession.LogIn();
             objSession.Host.SelectTab("Latest");
             objSession.Host.SelectRow("Glen Etive");
             objSession.WaitForScreen("Tabs: [Details]");
@@ -38,6 +38,18 @@ namespace TordeNia.Tests
             Assert.True(objSession.Host.WaitFor(() => objAdd.IsVisible));
             objSession.Host.Tap(objAdd);
             Assert.Equal(5, objSession.Host.Elements().OfType<ImageButton>().Count());
+
+            // An expired session makes the service refuse the log; the form can be corrected and sent again.
+            lock (AppSession.Server)
+            {
+                AppSession.Server.Sessions.Where(objPair => objPair.Value == strEmail).ToList().ForEach(objPair => AppSession.Server.Sessions.Remove(objPair.Key));
+            }
+            objSession.Host.Type(objSession.Host.Find<Editor>(), "Foggy.");
+            objSession.Host.Click(objSession.Host.Button("Submit"));
+            objSession.WaitForScreen("Label: Please log in to log a visit");
+            Assert.True(objSession.Host.Run(() => objSession.Host.Button("Submit").IsEnabled && objSession.Host.Button("Clear All").IsEnabled && objSession.Host.Find<Editor>().IsEnabled));
+            objSession.Host.Click(objSession.Host.Elements().OfType<ImageButton>().First());
+            Assert.True(objSession.Host.WaitFor(() => objSession.Host.Elements().OfType<ImageButton>().Count() == 4));
         }
 
         [Fact]

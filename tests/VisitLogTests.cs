@@ -159,9 +159,9 @@ namespace TordeNia.Tests
         }
 
         [Fact]
-        public void TappingALogPhotoShowsItFullScreenWherePinchZoomsAndPanStaysInBounds()
+        public void TappingALogPhotoShowsItFullScreenWherePinchZoomsPanStaysInBoundsAndTheLocationIsKept()
         {
-            AppSession objSession = OpenComments("Furka Pass", blnLogIn: false);
+            AppSession objSession = OpenComments("Furka Pass");
             objSession.WaitForScreen("Label: 1/2");
             objSession.Host.Tap(objSession.Host.Find<Image>(objImage => objImage.Source is UriImageSource));
 
@@ -174,6 +174,14 @@ namespace TordeNia.Tests
 
             objSession.Host.Pan(objContainer, 10000, -10000);
             Assert.Equal((0, -objContainer.Height), (objPhoto.TranslationX, objPhoto.TranslationY));
+
+            // Back on the Comments tab, a log is still saved against the location.
+            objSession.Host.GoBack();
+            objSession.Host.Toolbar("Log Visit");
+            objSession.Host.Type(objSession.Host.Find<Editor>(), "Saw the photo first.");
+            objSession.Host.Click(objSession.Host.Button("Submit"));
+            objSession.WaitForScreen("Label: Saw the photo first.");
+            Assert.Contains(AppSession.Server.VisitLogs, objLog => objLog.LocationId == 1 && objLog.Text == "Saw the photo first.");
         }
     }
 }
