@@ -196,7 +196,16 @@ namespace TordeNia
                    + "&visitMonth=" + strVisitMonth
                    + "&visitYear=" + txtVisitYear.Text
                    + "&replyTo=" + objVisitLogToReplyTo.Id;
-            string visitLogSaveResult = await client.GetStringAsync(strUploadURL);
+            string visitLogSaveResult;
+            try
+            {
+                visitLogSaveResult = await client.GetStringAsync(strUploadURL);
+            }
+            catch (Exception ex)
+            {
+                // A failed request is taken as a refusal with the error's message.
+                visitLogSaveResult = "0," + ex.Message;
+            }
 
             // The service answers "1,<value>" on success, where the value is the new visit's key
             // used for photo uploads; any other first field means failure and the second field is
@@ -212,10 +221,12 @@ namespace TordeNia
             {
                 if (VisitLogImagesToAdd.Count() > 0)
                 {
-                    // Removal is locked while uploads run, so a tap cannot change the collection
-                    // the foreach below is walking.
+                    // Removal and adding are locked while uploads run, so a tap cannot change the
+                    // collection the foreach below is walking.
                     blnAllowRemoveImage = false;
                     lblRemoveImage.IsVisible = false;
+                    btnAddPhoto.IsEnabled = false;
+                    btnCapturePhoto.IsEnabled = false;
                     WebClient Client = new WebClient();
                     int intFileCounter = 1;
                     Double dblFileProgress = 0.0;
@@ -226,11 +237,20 @@ namespace TordeNia
                     
                     foreach (FileResult file in VisitLogImagesToAdd)
                     {
-                        // The header is added once per photo on the same WebClient; the whole loop
-                        // runs inside one call, so nothing resets it between uploads.
-                        Client.Headers.Add("Content-Type", "binary/octet-stream");
-                        byte[] result = Client.UploadFile(App.pstrServerUrl + "/app/upload.php?user="
+                        // The header is set, not added, so each upload on the same WebClient sends
+                        // it once.
+                        Client.Headers["Content-Type"] = "binary/octet-stream";
+                        byte[] result;
+                        try
+                        {
+                            result = await Client.UploadFileTaskAsync(App.pstrServerUrl + "/app/upload.php?user="
                      + objUser.SessionID + "&visit=" + strVisitPk, "POST", file.FullPath.ToString());
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed upload is reported like a refused one.
+                            result = System.Text.Encoding.UTF8.GetBytes("0," + ex.Message);
+                        }
 
                         // Each upload reply uses the same "status,message" format; failure
                         // messages are joined with no separator and shown together once all photos
@@ -248,8 +268,11 @@ namespace TordeNia
                         intFileCounter++;
                     }
 
+                    Client.Dispose();
                     pbPhotoUpload.IsVisible = false;
                     lblFileUpload.IsVisible = false;
+                    // Shows the add buttons and the removal hint again for the photos held.
+                    DisplayImagesToAdd();
                 }
                 if (imageUploadErrors != "")
                 {
@@ -274,6 +297,13 @@ namespace TordeNia
             pkrVisitMonth.IsEnabled = true;
             txtVisitYear.IsEnabled = true;
             txtVisitLogText.IsEnabled = true;
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // The page is only left by going back, so it stops listening once it is closed.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
@@ -429,8 +459,18 @@ namespace TordeNia
             }
 
             var readBuffer = new byte[s.Length];
-            // One Read call is assumed to fill the buffer to the stream's reported Length.
-            s.Read(readBuffer, 0, readBuffer.Length);
+            // Read may return fewer bytes than asked for, so it is called until the buffer is full
+            // or the stream ends.
+            int intRead = 0;
+            while (intRead < readBuffer.Length)
+            {
+                int intCount = s.Read(readBuffer, intRead, readBuffer.Length - intRead);
+                if (intCount == 0)
+                {
+                    break;
+                }
+                intRead += intCount;
+            }
 
             if (s.CanSeek)
             {

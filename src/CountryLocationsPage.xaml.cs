@@ -62,8 +62,10 @@ namespace TordeNia
         /// <param name="e"></param>
         private void Client_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
-            // Any failure, including a failed request whose Result access throws, is swallowed so
-            // the page just shows what has been added.
+            // The request is over, so its WebClient is released.
+            ((WebClient)sender).Dispose();
+            // Any failure, including a failed request whose Result access throws, ends the list so
+            // the page shows what has been added, and the user is told.
             try
             {
                 string strResult = UTF8Encoding.UTF8.GetString(e.Result);
@@ -92,9 +94,14 @@ namespace TordeNia
                     CountryLocationsTabHolderPage.locations.Add(new BondLocation { Id = intId, Title = strTitle, MainImage = strThumbnail, CityCountry = strArea, Latitude = strLat, Longditude = strLong });
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                // A failed request or an unreadable record is said while online; off line, the
+                // offline notice says it.
+                if (MainPage.objNetConnection.CheckNetConnection())
+                {
+                    DisplayAlert("Error", ex.GetBaseException().Message, "OK");
+                }
             }
         }
 
@@ -162,9 +169,8 @@ namespace TordeNia
             if (MainPage.objNetConnection.CheckNetConnection() && MainPage.objAdvert.Link != "")
             {
                 // Links starting with "http" open in the browser; any other non-empty link is
-                // treated as the full-version offer. Substring throws for links shorter than four
-                // characters.
-                if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                // treated as the full-version offer.
+                if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                 {
                     Launcher.OpenAsync(MainPage.objAdvert.Link);
                 }

@@ -26,11 +26,11 @@ namespace TordeNia
 		// constructor for pushing a specific country
 		public CountryLocationsTabHolderPage(Country selectedCountry) 
 		{
-			InitializeComponent();
-
 			// The field is static, so each newly pushed page replaces the country for every page
-			// that reads it.
+			// that reads it; it is set before the tabs are built inside InitializeComponent.
 			objSelectedCountry = selectedCountry;
+
+			InitializeComponent();
 		}
 
 		/// <summary>

@@ -5,6 +5,7 @@ using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using SQLite;
 using System;
+using System.Globalization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
@@ -202,8 +203,9 @@ namespace TordeNia
             // Add each location to the map.
             foreach (BondLocation objBondLocation in CountryLocationsTabHolderPage.locations)
             {
-                // Get the latitute and longditude of each bond location.
-                var position = new Position(Convert.ToDouble(objBondLocation.Latitude), Convert.ToDouble(objBondLocation.Longditude));
+                // Get the latitute and longditude of each bond location, written with a dot
+                // whatever the device's language.
+                var position = new Position(Convert.ToDouble(objBondLocation.Latitude, CultureInfo.InvariantCulture), Convert.ToDouble(objBondLocation.Longditude, CultureInfo.InvariantCulture));
                 // Create a pin for this bond location.
                 Pin pin = new Pin
                 {
@@ -234,8 +236,8 @@ namespace TordeNia
             }
 
             // Move the map so that the country is shown in the area of the map.
-            var mapSpan = new MapSpan(new Position(Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.CentreLat), Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.CentreLon)),
-                Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.SpanLat), Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.SpanLon));
+            var mapSpan = new MapSpan(new Position(Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.CentreLat, CultureInfo.InvariantCulture), Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.CentreLon, CultureInfo.InvariantCulture)),
+                Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.SpanLat, CultureInfo.InvariantCulture), Convert.ToDouble(CountryLocationsTabHolderPage.objSelectedCountry.SpanLon, CultureInfo.InvariantCulture));
             // The centre and spans come from the selected country's stored text values, so a
             // country with a usable centre but an empty span would fail to convert here.
             countryLocationsMap.MoveToRegion(mapSpan);

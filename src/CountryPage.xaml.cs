@@ -38,6 +38,13 @@ namespace TordeNia
             RefreshCountryList();
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void RefreshCountryList()
         {
             WebClient client = new WebClient();
@@ -55,6 +62,8 @@ namespace TordeNia
 
         private void Client_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
+            // The request is over, so its WebClient is released.
+            ((WebClient)sender).Dispose();
             // This is the result from the PHP file the App calls
             try
             {
@@ -97,7 +106,15 @@ namespace TordeNia
                         });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed request or an unreadable record is said while online; off line, the
+                // offline notice says it.
+                if (MainPage.objNetConnection.CheckNetConnection())
+                {
+                    DisplayAlert("Error", ex.GetBaseException().Message, "OK");
+                }
+            }
         }
 
         private void LstvCountry_ItemSelected(object sender, SelectedItemChangedEventArgs e)
@@ -150,7 +167,7 @@ namespace TordeNia
                 {
                     // Links starting with "http" open outside the app. Any other non-empty value
                     // opens the purchase page.
-                    if ((MainPage.objAdvert.Link.Substring(0, 4) == "http"))
+                    if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                     {
                         // Open the web address
                         _ = Launcher.OpenAsync(MainPage.objAdvert.Link);

@@ -92,6 +92,14 @@ namespace TordeNia
             }
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             CheckConnection();
@@ -220,7 +228,16 @@ namespace TordeNia
             {
                 if (MainPage.objNetConnection.CheckNetConnection())
                 {
-                    await SendAccountDetails();
+                    // A failed request or an unreadable reply is shown like the server's refusal.
+                    try
+                    {
+                        await SendAccountDetails();
+                    }
+                    catch (Exception ex)
+                    {
+                        lblErrorMessages.Text = ex.Message;
+                        lblErrorMessages.IsVisible = true;
+                    }
                 }
             }
         }
@@ -245,7 +262,13 @@ namespace TordeNia
                     if (chkRememberLoginDetails.IsChecked == true)
                     {
                         strRemember = "1";
-                        strPassword = txtNewPassword.Text;
+                        // The remembered password goes to the device's secure storage: the new one
+                        // when it is changed, else the current one that confirmed the change.
+                        await SecureStorage.SetAsync("Password", String.IsNullOrWhiteSpace(txtNewPassword.Text) ? txtOldPassword.Text : txtNewPassword.Text);
+                    }
+                    else
+                    {
+                        SecureStorage.Remove("Password");
                     }
 
                     //Update Account
@@ -268,7 +291,7 @@ namespace TordeNia
         {
             if (MainPage.objNetConnection.CheckNetConnection() && MainPage.objAdvert.Link != "")
             {
-                if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                 {
                     Launcher.OpenAsync(MainPage.objAdvert.Link);
                 }

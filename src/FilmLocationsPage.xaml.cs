@@ -26,13 +26,19 @@ namespace TordeNia
             base.OnAppearing();
 
             lblFilm.Text = FilmLocationsTabHolderPage.objSelectedFilm.Name + " locations";
-            // This subscribes on every appearance and nothing shown unsubscribes, so returning to
-            // the page adds another handler and each connectivity change then runs CheckConnection
-            // once per subscription.
+            // This subscribes on every appearance and OnDisappearing unsubscribes, so each
+            // connectivity change runs CheckConnection once.
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             CheckConnection();
             FilmLocationsTabHolderPage.locations.Clear();
             RefreshFilmList();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
         private void RefreshFilmList()
@@ -56,9 +62,11 @@ namespace TordeNia
 
         void Client_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
+            // The request is over, so its WebClient is released.
+            ((WebClient)sender).Dispose();
             // A failed request makes e.Result throw, and a malformed line makes Parse or the
-            // indexing throw; either way the rows added before the failure stay and the rest are
-            // skipped.
+            // indexing throw; either way the rows added before the failure stay, the rest are
+            // skipped and the user is told.
             try
             {
                 // Get the response as a string
@@ -90,9 +98,14 @@ namespace TordeNia
                     FilmLocationsTabHolderPage.locations.Add(new BondLocation() { Id = intID, Title = strTitle, MainImage = strMainImage, CityCountry = strCityCountry, Latitude=strLat, Longditude=strLong });
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // do nothing.
+                // A failed request or an unreadable record is said while online; off line, the
+                // offline notice says it.
+                if (MainPage.objNetConnection.CheckNetConnection())
+                {
+                    DisplayAlert("Error", ex.GetBaseException().Message, "OK");
+                }
             }
         }
 
@@ -150,9 +163,8 @@ namespace TordeNia
                 if (MainPage.objAdvert.Link != "")
                 {
                     // Links starting with "http" open in the browser, and any other non-empty
-                    // value opens the purchase page. A link shorter than four characters makes
-                    // Substring throw.
-                    if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                    // value opens the purchase page.
+                    if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                     {
                         // open the hyperlink
                         Launcher.OpenAsync(MainPage.objAdvert.Link);

@@ -24,11 +24,10 @@ namespace TordeNia
 
         public FilmLocationsTabHolderPage(Film selectedFilm)
         {
-            InitializeComponent();
-            // This static is assigned after InitializeComponent, and the List and Map tabs are
-            // built inside that call, so their constructors still see the previously selected
-            // film.
+            // This static is assigned before InitializeComponent, because the List and Map tabs
+            // are built inside that call and their constructors read the selected film.
             objSelectedFilm = selectedFilm;
+            InitializeComponent();
         }
 
         /// <summary>

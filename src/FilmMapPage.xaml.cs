@@ -5,6 +5,7 @@ using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using SQLite;
 using System;
+using System.Globalization;
 using System.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -178,10 +179,11 @@ namespace TordeNia
             // Clear the map
             filmLocationsMap.Pins.Clear();
 
-            // Map the locations on the map and add pin for each location
+            // Map the locations on the map and add pin for each location; the server writes the
+            // coordinates with a dot, whatever the device's language
             foreach (BondLocation objBondLocation in FilmLocationsTabHolderPage.locations)
             {
-                Position position = new Position(Convert.ToDouble(objBondLocation.Latitude), Convert.ToDouble(objBondLocation.Longditude));
+                Position position = new Position(Convert.ToDouble(objBondLocation.Latitude, CultureInfo.InvariantCulture), Convert.ToDouble(objBondLocation.Longditude, CultureInfo.InvariantCulture));
 
                 Pin pin = new Pin()
                 {
@@ -207,9 +209,9 @@ namespace TordeNia
             }
 
             // Move to the correct region
-            var ms = new MapSpan(new Position(Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLat), Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLon)),
-                                    Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLat),
-                                    Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLon));
+            var ms = new MapSpan(new Position(Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLat, CultureInfo.InvariantCulture), Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLon, CultureInfo.InvariantCulture)),
+                                    Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLat, CultureInfo.InvariantCulture),
+                                    Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLon, CultureInfo.InvariantCulture));
 
             // The spans are in degrees of the whole visible area. For example, a centre of 51.5,
             // -0.12 with spans of 0.2 shows roughly 51.4 to 51.6 latitude.

@@ -29,8 +29,8 @@ namespace TordeNia
         {
             base.OnAppearing();
 
-            // OnAppearing adds this handler again on every appearance and nothing here removes it,
-            // so the handler can run more than once per change.
+            // OnAppearing adds this handler on every appearance and OnDisappearing removes it, so
+            // the handler runs once per change.
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
 
             CheckConnection();
@@ -39,6 +39,12 @@ namespace TordeNia
             {
                 RefreshFilmList();
             }
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
         private void RefreshFilmList()
         {
@@ -52,8 +58,10 @@ namespace TordeNia
         }
         private void Client_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
+            // The request is over, so its WebClient is released.
+            ((WebClient)sender).Dispose();
             // Any failure, including a network error surfacing through e.Result or a malformed
-            // record, is swallowed here; records added before the failure stay in the list.
+            // record, ends the list here; records added before the failure stay in the list.
             try
             {
                 string Result = Encoding.UTF8.GetString(e.Result);
@@ -82,9 +90,14 @@ namespace TordeNia
                     films.Add(new Models.Film { Id = intId, Name = strName, CentreLat = strCentreLatitude, CentreLon = strCentreLongitude, SpanLat = strSpanLatitude, SpanLon = strSpanLongitude });
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                // A failed request or an unreadable record is said while online; off line, the
+                // offline notice says it.
+                if (MainPage.objNetConnection.CheckNetConnection())
+                {
+                    DisplayAlert("Error", ex.GetBaseException().Message, "OK");
+                }
             }
         }
         private void LstvFilm_ItemSelected(object sender, SelectedItemChangedEventArgs e)

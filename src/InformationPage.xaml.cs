@@ -17,10 +17,16 @@ namespace TordeNia
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // This handler is added on every appearance and never removed here, so each return to
-            // the page adds another subscription.
+            // This handler is added on every appearance and removed when the page disappears.
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             CheckConnection();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
         private void CheckConnection()
@@ -40,10 +46,9 @@ namespace TordeNia
         {
             if (MainPage.objNetConnection.CheckNetConnection() && MainPage.objAdvert.Link != "")
             {
-                // Only the first four characters are compared, so any link starting "http"
-                // (including "https") opens externally; anything else opens the purchase page. A
-                // non-empty link shorter than four characters makes Substring throw.
-                if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                // Any link starting "http" (including "https") opens externally; anything else opens
+                // the purchase page.
+                if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                 {
                     Launcher.OpenAsync(MainPage.objAdvert.Link);
                 }

@@ -61,8 +61,9 @@ namespace TordeNia
         private void Client_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
 
-            // e.Result throws when the request failed or was cancelled; the empty catch turns that
-            // into a silent no-op.
+            // The request is over, so its WebClient is released.
+            ((WebClient)sender).Dispose();
+            // e.Result throws when the request failed or was cancelled; the catch says so.
             try
             {
                 string response = Encoding.UTF8.GetString(e.Result);
@@ -95,7 +96,15 @@ namespace TordeNia
 
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed request or an unreadable record is said while online; off line, the
+                // offline notice says it.
+                if (MainPage.objNetConnection.CheckNetConnection())
+                {
+                    DisplayAlert("Error", ex.GetBaseException().Message, "OK");
+                }
+            }
         }
 
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)

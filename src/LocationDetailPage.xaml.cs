@@ -28,8 +28,8 @@ namespace TordeNia
         {
             base.OnAppearing();
 
-            // The handler is added each time the page appears, so connection changes refresh the
-            // offline notice and the advert state.
+            // The handler is added each time the page appears and removed when it disappears, so
+            // connection changes refresh the offline notice and the advert state.
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
 
             CheckConnection();
@@ -71,14 +71,25 @@ namespace TordeNia
                 // counts when the device is offline.
                 if (MainPage.objNetConnection.CheckNetConnection() == true)
                 {
-                    await GetLocationDetails();
+                    // A failed request leaves what the cache gave and says why.
+                    try
+                    {
+                        await GetLocationDetails();
+                    }
+                    catch (Exception ex)
+                    {
+                        await DisplayAlert("Error", ex.Message, "OK");
+                    }
                 }
             }
 
             lblLocationTitle.Text = LocationDetailsTabHolderPage.objBondLocation.Title;
-            // MainImage must hold an absolute URI by this point. If neither the cache nor the
-            // download set it, building the Uri throws.
-            imgMain.Source = ImageSource.FromUri(new Uri(LocationDetailsTabHolderPage.objBondLocation.MainImage));
+            // MainImage holds an absolute URI when the cache or the download set it; with neither
+            // there is no image to show.
+            if (LocationDetailsTabHolderPage.objBondLocation.MainImage != null)
+            {
+                imgMain.Source = ImageSource.FromUri(new Uri(LocationDetailsTabHolderPage.objBondLocation.MainImage));
+            }
             lblCityCountry.Text = LocationDetailsTabHolderPage.objBondLocation.CityCountry;
             // The literal text "NULL" is treated the same as a missing value, both here and for
             // the image source below.
@@ -186,6 +197,13 @@ namespace TordeNia
             }
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             CheckConnection();
@@ -198,9 +216,8 @@ namespace TordeNia
                 if (MainPage.objAdvert.Link != "")
                 {
                     // A link starting with "http" opens externally. Any other non-empty link opens
-                    // the purchase page instead. Substring(0, 4) throws on a link shorter than
-                    // four characters.
-                    if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                    // the purchase page instead.
+                    if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                     {
                         Launcher.OpenAsync(MainPage.objAdvert.Link);
                     }

@@ -101,10 +101,11 @@ namespace TordeNia
             blnRunOnDisappearingCode = true;
         }
 
-        private void TbiProfile_Clicked(object sender, EventArgs e)
+        private async void TbiProfile_Clicked(object sender, EventArgs e)
         {
+            // The flag is set again only once the push, and this page's OnDisappearing, is done.
             blnRunOnDisappearingCode = false;
-            Navigation.PushAsync(new EditProfilePage());
+            await Navigation.PushAsync(new EditProfilePage());
             blnRunOnDisappearingCode = true;
         }
 
@@ -144,20 +145,20 @@ namespace TordeNia
             }
         }
 
-        private void TbiLogVisit_Clicked(object sender, EventArgs e)
+        private async void TbiLogVisit_Clicked(object sender, EventArgs e)
         {
             blnRunOnDisappearingCode = false;
             VisitLog objVisitLog = new VisitLog();
             // The visit log handed to AddVisitLogPage always starts with Id 0.
             objVisitLog.Id = 0;
-            Navigation.PushAsync(new AddVisitLogPage(objBondLocation, objVisitLog));
+            await Navigation.PushAsync(new AddVisitLogPage(objBondLocation, objVisitLog));
             blnRunOnDisappearingCode = true;
         }
 
-        private void TbiInformation_Clicked(object sender, EventArgs e)
+        private async void TbiInformation_Clicked(object sender, EventArgs e)
         {
             blnRunOnDisappearingCode = false;
-            Navigation.PushAsync(new InformationPage());
+            await Navigation.PushAsync(new InformationPage());
             blnRunOnDisappearingCode = true;
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -127,6 +128,8 @@ namespace TordeNia
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
             CrossGeolocator.Current.StopListeningAsync();
         }
         #endregion
@@ -162,7 +165,8 @@ namespace TordeNia
         /// </summary>
         private void MoveMap()
         {
-            Position position = new Position(Convert.ToDouble(LocationDetailsTabHolderPage.objBondLocation.Latitude), Convert.ToDouble(LocationDetailsTabHolderPage.objBondLocation.Longditude));
+            // The coordinates are written with a dot, whatever the device's language.
+            Position position = new Position(Convert.ToDouble(LocationDetailsTabHolderPage.objBondLocation.Latitude, CultureInfo.InvariantCulture), Convert.ToDouble(LocationDetailsTabHolderPage.objBondLocation.Longditude, CultureInfo.InvariantCulture));
             Pin pin = new Pin
             {
                 Position = position,
@@ -200,8 +204,8 @@ namespace TordeNia
         }
 
         /// <summary>
-        /// This method is fired when the internet connection changes. It is listened to constantly
-        /// untill application is closed.
+        /// This method is fired when the internet connection changes. It is listened to while the
+        /// page is shown.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>

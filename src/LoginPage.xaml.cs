@@ -19,7 +19,7 @@ namespace TordeNia
         {
             InitializeComponent();
         }
-        protected override void OnAppearing()
+        protected override async void OnAppearing()
         {
             base.OnAppearing();
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
@@ -32,7 +32,8 @@ namespace TordeNia
                 if (objUsers.Count() > 0)
                 {
                     txtEmail.Text = objUsers[0].Email;
-                    txtPassword.Text = objUsers[0].Password;
+                    // The remembered password is kept in the device's secure storage, not in the database.
+                    txtPassword.Text = await SecureStorage.GetAsync("Password");
                     chkRememberLoginDetails.IsChecked = true;
                 }
             }
@@ -64,7 +65,18 @@ namespace TordeNia
                 return;
             }
             if (MainPage.objNetConnection.CheckNetConnection())
-                await SendLoginDetails();
+            {
+                // A failed request or an unreadable reply is shown like the server's refusal.
+                try
+                {
+                    await SendLoginDetails();
+                }
+                catch (Exception ex)
+                {
+                    lblErrorMessages.Text = ex.Message;
+                    lblErrorMessages.IsVisible = true;
+                }
+            }
         }
         private async System.Threading.Tasks.Task SendLoginDetails()
         {
@@ -83,13 +95,14 @@ namespace TordeNia
             objUser.SessionID = strReturn[3];
             if (chkRememberLoginDetails.IsChecked)
             {
-                objUser.Password = txtPassword.Text;
+                await SecureStorage.SetAsync("Password", txtPassword.Text);
                 objUser.Remember = 1;
             }
             else
             {
                 objUser.Remember = 0;
                 objUser.Password = "";
+                SecureStorage.Remove("Password");
                 txtEmail.Text = "";
                 txtPassword.Text = "";
             }
@@ -101,6 +114,12 @@ namespace TordeNia
                 conn.Close();
             }
             Application.Current.MainPage = new NavigationPage(new MainPage());
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
@@ -123,7 +142,17 @@ namespace TordeNia
                 return;
             }
             if (MainPage.objNetConnection.CheckNetConnection())
-                await RequestResetPassword();
+            {
+                try
+                {
+                    await RequestResetPassword();
+                }
+                catch (Exception ex)
+                {
+                    lblErrorMessages.Text = ex.Message;
+                    lblErrorMessages.IsVisible = true;
+                }
+            }
         }
         private async System.Threading.Tasks.Task RequestResetPassword()
         {

@@ -133,7 +133,16 @@ namespace TordeNia
 
                 if (MainPage.objNetConnection.CheckNetConnection())
                 {
-                    await SendRegistrationDetails();
+                    // A failed request or an unreadable reply is shown like the server's refusal.
+                    try
+                    {
+                        await SendRegistrationDetails();
+                    }
+                    catch (Exception ex)
+                    {
+                        lblErrorMessages.Text = ex.Message;
+                        lblErrorMessages.IsVisible = true;
+                    }
                 }
 
             }
@@ -164,11 +173,13 @@ namespace TordeNia
 
                 if (chkRememberLoginDetails.IsChecked)
                 {
-                    ua.Password = txtPassword.Text;
+                    // The password is kept in the device's secure storage, not in the database.
+                    await SecureStorage.SetAsync("Password", txtPassword.Text);
                     ua.Remember = 1;
                 }
                 else {
                     ua.Remember = 0;
+                    SecureStorage.Remove("Password");
                 }
 
                 var db = new SQLiteConnection(App.pstrDBFilePath);
@@ -203,6 +214,15 @@ namespace TordeNia
             txtRepeatPassword.Text = "";
             txtDisplayName.Text = "";
             chkRememberLoginDetails.IsChecked = false;
+        }
+
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
 

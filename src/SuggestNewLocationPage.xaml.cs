@@ -21,7 +21,8 @@ namespace TordeNia
         public SuggestNewLocationPage()
         {
             InitializeComponent();
-            // The handler keeps the submit button in step with the network while the page is open.
+            // The handler keeps the submit button in step with the network while the page is open;
+            // OnDisappearing removes it.
             Xamarin.Essentials.Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             // This sets the starting state, since the event fires only on a later change.
             CheckConnection();
@@ -53,7 +54,16 @@ namespace TordeNia
                 //save to api
                 if (MainPage.objNetConnection.CheckNetConnection() == true)
                 {
-                    await SaveSuggestion();
+                    // A failed request or an unreadable reply is shown like the server's refusal.
+                    try
+                    {
+                        await SaveSuggestion();
+                    }
+                    catch (Exception ex)
+                    {
+                        lblErrorMessages.Text = ex.Message;
+                        lblErrorMessages.IsVisible = true;
+                    }
                 }
             }
         }
@@ -114,6 +124,13 @@ namespace TordeNia
             txtFilms.Text = "";
             txtDescription.Text = "";
             txtMap.Text = "";
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // The page is only left by going back, so it stops listening once it is closed.
+            Xamarin.Essentials.Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
         //connectivity checks

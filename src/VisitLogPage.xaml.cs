@@ -48,7 +48,7 @@ namespace TordeNia
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            // The handler is added each time the page appears.
+            // The handler is added each time the page appears and removed when it disappears.
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             CheckConnection();
 
@@ -62,7 +62,17 @@ namespace TordeNia
 
         private async System.Threading.Tasks.Task GetVisitLogs()
         {
-            var result = await client.GetStringAsync(App.pstrServerUrl + "/app/display-visits.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+            string result;
+            try
+            {
+                result = await client.GetStringAsync(App.pstrServerUrl + "/app/display-visits.php?&key=" + LocationDetailsTabHolderPage.objBondLocation.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+            }
+            catch (Exception ex)
+            {
+                // A failed request leaves the list as it was and says why.
+                await DisplayAlert("Error", ex.Message, "OK");
+                return;
+            }
 
             visitLogs.Clear();
 
@@ -76,9 +86,9 @@ namespace TordeNia
             {
                 lblError.IsVisible = false;
                 // Records end with "<RecordEnd>\r\n" and fields within a record with
-                // "<LineEnd>\r\n". Each record must carry at least seven fields, or indexing up to
-                // [6] throws.
-                var LogList = result.Split(new[] { "<RecordEnd>\r\n" }, StringSplitOptions.None).ToList();
+                // "<LineEnd>\r\n"; the empty piece after the last record's end is dropped. Each
+                // record must carry at least seven fields, or indexing up to [6] throws.
+                var LogList = result.Split(new[] { "<RecordEnd>\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 List<string> LogFieldList = new List<string>();
                 foreach (var Log in LogList)
                 {
@@ -178,6 +188,13 @@ namespace TordeNia
 
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // OnAppearing adds the handler again when the page comes back.
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void CheckConnection()
         {
             if (MainPage.objNetConnection.CheckNetConnection())
@@ -242,7 +259,16 @@ namespace TordeNia
             if (await DisplayAlert("Delete Visit Log?", "Are you sure you want to delete this Visit Log and any attached photos?" + Environment.NewLine + stringToDisplay, "Yes", "No"))
             {
 
-                var result = await client.GetStringAsync(App.pstrServerUrl + "/app/delete-visit-log.php?&key=" + clickedVisitLog.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+                string result;
+                try
+                {
+                    result = await client.GetStringAsync(App.pstrServerUrl + "/app/delete-visit-log.php?&key=" + clickedVisitLog.Id.ToString() + "&user=" + LocationDetailsTabHolderPage.objCurrentUser.SessionID);
+                }
+                catch (Exception ex)
+                {
+                    // A failed request is reported like a refused delete.
+                    result = "0," + ex.Message;
+                }
                 // The delete reply is "status,message": "0" means failure and the message is shown
                 // as the error. Any other status counts as success.
                 var returnFields = result.Split(',').ToList();
@@ -306,7 +332,7 @@ namespace TordeNia
             {
                 // An advert link beginning with "http" opens in the browser; any other non-empty
                 // link opens the full-version purchase page.
-                if (MainPage.objAdvert.Link.Substring(0, 4) == "http")
+                if (MainPage.objAdvert.Link.StartsWith("http", StringComparison.Ordinal))
                 {
                     Launcher.OpenAsync(MainPage.objAdvert.Link);
                 }

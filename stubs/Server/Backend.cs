@@ -232,10 +232,11 @@ namespace Backend
                 {
                     return "0,There are no visit logs for this location";
                 }
-                return string.Join("<RecordEnd>\r\n", lstLogs.Select(objLog => string.Join("<LineEnd>\r\n", objLog.Id,
+                // Each record ends with the record terminator, the last one too.
+                return string.Concat(lstLogs.Select(objLog => string.Join("<LineEnd>\r\n", objLog.Id,
                     objState.Users.First(objUser => objUser.Email == objLog.Email).DisplayName, objLog.Text, objLog.Email == strEmail ? "1" : "0",
                     "Updated " + objLog.Updated.ToString("d MMM yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), VisitDate(objLog),
-                    string.Join("<VisitImageEnd>\r\n", objLog.Photos.Select(objPhoto => objPhoto.File + "<VisitImageFieldEnd>\r\n" + objPhoto.Caption)))));
+                    string.Join("<VisitImageEnd>\r\n", objLog.Photos.Select(objPhoto => objPhoto.File + "<VisitImageFieldEnd>\r\n" + objPhoto.Caption))) + "<RecordEnd>\r\n"));
             });
             Reply("create_user.php", objContext =>
             {

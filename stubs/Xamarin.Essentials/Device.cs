@@ -82,6 +82,38 @@ namespace Xamarin.Essentials
         }
     }
 
+    // The device's secure storage (the platform's keystore): here the values are kept in memory for
+    // as long as the device, this process, runs.
+    public static class SecureStorage
+    {
+        private static readonly Dictionary<string, string> dctValues = new Dictionary<string, string>();
+
+        public static Task<string> GetAsync(string strKey)
+        {
+            lock (dctValues)
+            {
+                return Task.FromResult(dctValues.TryGetValue(strKey, out string strValue) ? strValue : null);
+            }
+        }
+
+        public static Task SetAsync(string strKey, string strValue)
+        {
+            lock (dctValues)
+            {
+                dctValues[strKey] = strValue;
+            }
+            return Task.CompletedTask;
+        }
+
+        public static bool Remove(string strKey)
+        {
+            lock (dctValues)
+            {
+                return dctValues.Remove(strKey);
+            }
+        }
+    }
+
     public class FileBase
     {
         internal FileBase(string fullPath)
