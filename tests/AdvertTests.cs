@@ -56,7 +56,11 @@ namespace TordeNia.Tests
             objSession.Host.Tap((View)objHeader.Parent);
             Assert.Equal("https://cars.example/bond", objSession.Host.Run(() => HeadlessDevice.OpenedUris.Last()));
 
-            objSession.Host.Tap((View)ShowUnlockAdvert(objSession).Parent);
+            // The unlock advert's short link opens the purchase page from the Countries tab.
+            objSession.Host.SelectTab("Latest");
+            objSession.WaitForScreen("Label: Guided tours of the Alps");
+            objSession.Host.SelectTab("Countries");
+            objSession.Host.Tap((View)objSession.Label("Upgrade to the full version for").Parent);
             objSession.WaitForScreen("== NavigationPage > PurchaseFullVersionPage");
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using HeadlessHost;
@@ -16,12 +17,14 @@ namespace TordeNia.Tests
         // The backend stand-in, started once on a free 127.0.0.1 port; its state is shared by the tests.
         private static readonly (Microsoft.AspNetCore.Builder.WebApplication objApp, Backend.State objState) objServer = Backend.Server.Start(0);
 
-        public AppSession(bool blnOnline = true)
+        // strCulture is the device's language, such as "de-DE"; the default is the invariant culture.
+        public AppSession(bool blnOnline = true, string strCulture = "")
         {
             Host = Host.Start();
-            App.pstrServerUrl = objServer.objApp.Urls.First();
+            ServerDown = false;
             Host.Run(() =>
             {
+                CultureInfo.CurrentCulture = new CultureInfo(strCulture);
                 // The tests share one process; the earlier app's pages would otherwise hear this change.
                 HeadlessDevice.EndApp();
                 HeadlessDevice.SetOnline(blnOnline);
@@ -33,6 +36,12 @@ namespace TordeNia.Tests
         }
 
         public static Backend.State Server => objServer.objState;
+
+        // While true, every request the app makes is answered with an error status (404).
+        public static bool ServerDown
+        {
+            set => App.pstrServerUrl = objServer.objApp.Urls.First() + (value ? "/down" : "");
+        }
 
         public Host Host { get; }
         public string DBFilePath { get; }

@@ -10,9 +10,9 @@ namespace TordeNia.Tests
     public class LocationTests
     {
         // Opens a location from the Latest tab, as a user taps it.
-        private static AppSession OpenLatest(string strTitle)
+        private static AppSession OpenLatest(string strTitle, string strCulture = "")
         {
-            AppSession objSession = new AppSession();
+            AppSession objSession = new AppSession(strCulture: strCulture);
             objSession.Host.SelectTab("Latest");
             objSession.WaitForScreen("Row: " + strTitle);
             objSession.Host.SelectRow(strTitle);
@@ -42,12 +42,20 @@ namespace TordeNia.Tests
             strScreen = objSession.WaitForScreen("Label: Obergoms, Switzerland");
             Assert.Contains("Label: Furka Pass", strScreen);
             Assert.Contains("Label: You are currently offline", objSession.WaitForScreen("offline"));
+
+            // A failed download is said, and the page shows what the list gave.
+            objSession.Host.Run(() => HeadlessDevice.SetOnline(true));
+            objSession.Host.GoBack();
+            AppSession.ServerDown = true;
+            objSession.Host.SelectRow("Stoke Park");
+            objSession.WaitForScreen("Label: Stoke Poges, United Kingdom");
+            Assert.Equal("Error", objSession.Host.Alerts.Last().Title);
         }
 
         [Fact]
         public void LocationMapPinsTheLocationCloseUpOrSaysItIsUnavailable()
         {
-            AppSession objSession = OpenLatest("Stoke Park");
+            AppSession objSession = OpenLatest("Stoke Park", "de-DE");
             objSession.WaitForScreen("Label: Stoke Poges, United Kingdom");
 
             objSession.Host.SelectTab("Map");
@@ -100,6 +108,12 @@ namespace TordeNia.Tests
             objSession.WaitForScreen("Label: Falmouth, Jamaica");
             objSession.Host.SelectTab("Comments");
             objSession.WaitForScreen("Label: There are no comments or visit logs for this location. Be the first!");
+
+            // A failed request is said and the page stays.
+            AppSession.ServerDown = true;
+            objSession.Host.SelectTab("Details");
+            objSession.Host.SelectTab("Comments");
+            objSession.WaitForScreen("Last alert: Error: Response status code does not indicate success: 404");
         }
     }
 }

@@ -50,6 +50,41 @@ namespace TordeNia.Tests
             Assert.True(objSession.Host.Run(() => objSession.Host.Button("Submit").IsEnabled && objSession.Host.Button("Clear All").IsEnabled && objSession.Host.Find<Editor>().IsEnabled));
             objSession.Host.Click(objSession.Host.Elements().OfType<ImageButton>().First());
             Assert.True(objSession.Host.WaitFor(() => objSession.Host.Elements().OfType<ImageButton>().Count() == 4));
+
+            // A failed request is shown the same way.
+            AppSession.ServerDown = true;
+            objSession.Host.Click(objSession.Host.Button("Submit"));
+            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
+            AppSession.ServerDown = false;
+            Assert.True(objSession.Host.Run(() => objSession.Host.Button("Submit").IsEnabled));
+        }
+
+        [Fact]
+        public void PagesListenForConnectivityOnlyWhileShown()
+        {
+            AppSession objSession = new AppSession();
+            objSession.WaitForScreen("Row: Skyfall");
+            int intListeners = objSession.Host.Run(() => HeadlessDevice.ConnectivityListeners);
+
+            for (int intVisit = 0; intVisit < 2; intVisit++)
+            {
+                objSession.Host.SelectTab("Countries");
+                objSession.Host.SelectTab("Movies");
+                objSession.Host.SelectRow("Skyfall");
+                objSession.Host.SelectRow("Glen Etive");
+                objSession.WaitForScreen("Label: Glencoe, United Kingdom");
+                objSession.Host.SelectTab("Map");
+                objSession.Host.SelectTab("Comments");
+                objSession.Host.Toolbar("information.png");
+                objSession.Host.GoBack();
+                objSession.Host.GoBack();
+                objSession.Host.GoBack();
+                objSession.Host.Toolbar("Login/Register");
+                objSession.Host.SelectTab("Register");
+                objSession.Host.GoBack();
+            }
+
+            Assert.Equal(intListeners, objSession.Host.Run(() => HeadlessDevice.ConnectivityListeners));
         }
 
         [Fact]

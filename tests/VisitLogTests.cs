@@ -74,7 +74,10 @@ namespace TordeNia.Tests
             ProgressBar objProgress = objSession.Host.CurrentPage.FindByName<ProgressBar>("pbPhotoUpload");
             List<double> lstProgress = new List<double>();
             objSession.Host.Run(() => objProgress.PropertyChanged += (s, e) => lstProgress.Add(objProgress.Progress));
+            Image objAdd = ImageOf(objSession, "choose_image.png");
             objSession.Host.Click(objSession.Host.Button("Submit"));
+            // No photo can be added while the photos upload.
+            Assert.True(objSession.Host.WaitFor(() => objProgress.IsVisible && !objAdd.IsEnabled), objSession.Host.Screen());
 
             objSession.WaitForScreen("Tabs: Details | Map | [Comments]");
             Assert.Equal("Saved", objSession.Host.Alerts.Last().Title);

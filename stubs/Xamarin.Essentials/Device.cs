@@ -51,6 +51,8 @@ namespace Xamarin.Essentials
         {
             ConnectivityChanged = null;
         }
+
+        internal static int ListenerCount => ConnectivityChanged?.GetInvocationList().Length ?? 0;
     }
 
     public static class Launcher
@@ -172,6 +174,9 @@ namespace Xamarin.Essentials
         // What the device was asked to open or share, oldest first.
         public static List<string> OpenedUris { get; } = new List<string>();
         public static List<ShareTextRequest> ShareRequests { get; } = new List<ShareTextRequest>();
+
+        // How many handlers listen for connectivity changes.
+        public static int ConnectivityListeners => Connectivity.ListenerCount;
 
         // Turns the device on or off line; a change raises Connectivity.ConnectivityChanged.
         public static void SetOnline(bool blnOnline)
