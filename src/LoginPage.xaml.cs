@@ -32,7 +32,8 @@ namespace TordeNia
                 if (objUsers.Count() > 0)
                 {
                     txtEmail.Text = objUsers[0].Email;
-                    // The remembered password is kept in the device's secure storage, not in the database.
+                    // The remembered password is kept in the device's secure storage, not in the
+                    // database.
                     txtPassword.Text = await SecureStorage.GetAsync("Password");
                     chkRememberLoginDetails.IsChecked = true;
                 }

@@ -45,6 +45,12 @@ namespace TordeNia.Tests
             objSession.Host.SelectTab("Latest");
             objSession.WaitForScreen("Label: Upgrade to the full version for £1.99");
             Assert.True(objSession.Host.WaitFor(() => AdOffset(objSession) == "0"));
+
+            // A failed request shows the last advert again and keeps the offset.
+            AppSession.ServerDown = true;
+            objSession.Host.SelectTab("Countries");
+            objSession.WaitForScreen("Label: Upgrade to the full version for £1.99");
+            Assert.Equal("0", AdOffset(objSession));
         }
 
         [Fact]

@@ -20,13 +20,14 @@ namespace TordeNia.Models
         private int intAdOffset;
         /// <summary>
         /// Header, image path, main text, colour and link are all filled by GetAdDetails from one
-        /// server reply; they keep their old values if the reply starts with "0".
+        /// server reply; they keep their old values if the reply starts with "0" or the request
+        /// fails, and start as an empty advert on the grey fallback.
         /// </summary>
-        private string strHeader;
-        private string strImageHeaderPath;
-        private string strMainText;
-        private string strBackgroundColour;
-        private string strLink;
+        private string strHeader = "";
+        private string strImageHeaderPath = "";
+        private string strMainText = "";
+        private string strBackgroundColour = "c0c0c0";
+        private string strLink = "";
         /// <summary>
         /// Filled only by GetProductPrice; stays null until that succeeds, so call it before
         /// GetAdDetails if unlock adverts should show a price.
@@ -163,8 +164,15 @@ namespace TordeNia.Models
             // take the int to string convert it and add it to URL path. 
             strAdUrlWithKey = strAdUrl + intCurrentad.ToString();
             
-            // Send details to the server
-            strAdResults = await client.GetStringAsync(strAdUrlWithKey);
+            // Send details to the server; a failed request is taken as the "0" reply
+            try
+            {
+                strAdResults = await client.GetStringAsync(strAdUrlWithKey);
+            }
+            catch (Exception ex)
+            {
+                strAdResults = "0";
+            }
             
             //Split resultsw by the token <fieldend>
             result = strAdResults.Split(new string[] {"<fieldend>"}, StringSplitOptions.None);
