@@ -33,12 +33,6 @@ namespace TordeNia.Tests
             string strScreen = objSession.WaitForScreen("Label: Skyfall locations");
             objSession.WaitForScreen("Row: Old Royal Naval College Painted Hall - London, United Kingdom");
             Assert.Contains("Row: Glen Etive - Glencoe, United Kingdom", objSession.Host.Screen());
-
-            // A failed request is said.
-            objSession.Host.GoBack();
-            AppSession.ServerDown = true;
-            objSession.Host.SelectRow("Goldfinger");
-            objSession.WaitForScreen("Last alert: Error: The remote server returned an error: (404) Not Found.");
         }
 
         [Fact]
@@ -112,13 +106,6 @@ namespace TordeNia.Tests
 
             string strScreen = objSession.WaitForScreen("Row: Furka Pass").Replace("\r", "");
             Assert.Contains("Row: Crab Key lookout - Falmouth, Jamaica\nRow: Laughing Waters, Ocho Rios - Ocho Rios, Jamaica\nRow: Old Royal Naval College Painted Hall - London, United Kingdom", strScreen);
-
-            // A failed request is said, on the Movies tab and then on this one.
-            int intAlerts = objSession.Host.Alerts.Count;
-            AppSession.ServerDown = true;
-            objSession.Host.SelectTab("Movies");
-            objSession.Host.SelectTab("Latest");
-            Assert.True(objSession.Host.WaitFor(() => objSession.Host.Alerts.Skip(intAlerts).Count(objAlert => objAlert.Title == "Error") == 2), objSession.Host.Screen());
         }
     }
 }

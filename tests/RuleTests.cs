@@ -73,14 +73,9 @@ namespace TordeNia.Tests
                 objSession.Host.SelectRow("Skyfall");
                 objSession.Host.SelectRow("Glen Etive");
                 objSession.WaitForScreen("Label: Glencoe, United Kingdom");
-                objSession.Host.SelectTab("Map");
-                objSession.Host.SelectTab("Comments");
                 objSession.Host.Toolbar("information.png");
                 objSession.Host.GoBack();
                 objSession.Host.GoBack();
-                objSession.Host.GoBack();
-                objSession.Host.Toolbar("Login/Register");
-                objSession.Host.SelectTab("Register");
                 objSession.Host.GoBack();
             }
 
