@@ -100,8 +100,8 @@ namespace TordeNia
             }
             catch (Exception ex)
             {
-                // A failed request or an unreadable record is said while online; off line, the
-                // offline notice says it.
+                // A failed request or an unreadable record is shown in an alert while online;
+                // offline, the offline notice already shows it.
                 if (MainPage.objNetConnection.CheckNetConnection())
                 {
                     DisplayAlert("Error", ex.GetBaseException().Message, "OK");

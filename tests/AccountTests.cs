@@ -34,10 +34,7 @@ namespace TordeNia.Tests
 
             string strEmail = "bond" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@mi6.example";
             objSession.Host.Type(objSession.Host.Entry("E-mail Address"), strEmail);
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objSession.Host.Button("Register"));
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objSession.Host.Button("Register"));
             objSession.Host.Click(objSession.Host.Button("Register"));
             objSession.WaitForScreen("Toolbar: My Profile | Add Location | twitter.png | information.png | Logout");
             Assert.Equal("Account Created", objSession.Host.Alerts.Last().Title);
@@ -56,10 +53,7 @@ namespace TordeNia.Tests
             objSession.Host.Type(objSession.Host.Entry("Password"), "Wrong0001");
             objSession.Host.Click(objSession.Host.Button("Login"));
             objSession.WaitForScreen("Label: The password is wrong");
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objSession.Host.Button("Login"));
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objSession.Host.Button("Login"));
             objSession.Host.GoBack();
 
             string strEmail = objSession.LogIn(blnRemember: true);
@@ -84,10 +78,7 @@ namespace TordeNia.Tests
             objSession.Host.Type(objSession.Host.Entry("E-mail Address"), "nobody@mi6.example");
             objSession.Host.Click(objSession.Host.Button("Reset Password"));
             objSession.WaitForScreen("Label: No account has this e-mail address");
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objSession.Host.Button("Reset Password"));
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objSession.Host.Button("Reset Password"));
 
             objSession.Host.Type(objSession.Host.Entry("E-mail Address"), "moneypenny@mi6.example");
             objSession.Host.Click(objSession.Host.Button("Reset Password"));
@@ -137,10 +128,7 @@ namespace TordeNia.Tests
             objSession.Host.Type(objSession.Host.Entry("New Password"), "");
             objSession.Host.Type(objSession.Host.Entry("Repeat New Password"), "");
             objSession.Host.Type(objSession.Host.Entry("Current Password To Confirm Changes"), "Secret007");
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objUpdate);
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objUpdate);
             objSession.Host.Click(objUpdate);
             objSession.WaitForScreen("Last alert: Account Details Updated");
             Assert.Equal("Double O", Account(objSession).DisplayName);
@@ -165,10 +153,7 @@ namespace TordeNia.Tests
             objSession.WaitForScreen("Label: Please fill out the form to suggest a location");
 
             objSession.Host.Type(objSession.Host.Entry("Location Title"), "Blofeld's lair, Piz Gloria");
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objSession.Host.Button("Submit"));
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objSession.Host.Button("Submit"));
             objSession.Host.Click(objSession.Host.Button("Submit"));
             objSession.WaitForScreen("Tabs: [Movies]");
             Assert.Equal("Suggestion Received", objSession.Host.Alerts.Last().Title);

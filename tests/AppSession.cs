@@ -71,6 +71,15 @@ namespace TordeNia.Tests
             return strEmail;
         }
 
+        // Clicks the button while the server is down, and waits for the page to show the failure.
+        public void ClickWhileServerDown(Xamarin.Forms.Button objButton)
+        {
+            ServerDown = true;
+            Host.Click(objButton);
+            WaitForScreen("Label: Response status code does not indicate success: 404");
+            ServerDown = false;
+        }
+
         // Waits until a label starting with the text is shown, and returns it.
         public Xamarin.Forms.Label Label(string strStartsWith)
         {

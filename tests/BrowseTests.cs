@@ -14,7 +14,7 @@ namespace TordeNia.Tests
             string strScreen = objSession.WaitForScreen("Row: Dr. No");
             Assert.Contains("Row: Goldfinger\nRow: Skyfall\nRow: Dr. No", strScreen.Replace("\r", ""));
 
-            // A failed request is said, on the Countries tab and then on this one.
+            // A failed request is shown, on the Countries tab and then on this one.
             int intAlerts = objSession.Host.Alerts.Count;
             AppSession.ServerDown = true;
             objSession.Host.SelectTab("Countries");

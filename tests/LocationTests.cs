@@ -43,7 +43,7 @@ namespace TordeNia.Tests
             Assert.Contains("Label: Furka Pass", strScreen);
             Assert.Contains("Label: You are currently offline", objSession.WaitForScreen("offline"));
 
-            // A failed download is said, and the page shows what the list gave.
+            // A failed download is shown, and the page shows what the list gave.
             objSession.Host.Run(() => HeadlessDevice.SetOnline(true));
             objSession.Host.GoBack();
             AppSession.ServerDown = true;
@@ -109,7 +109,7 @@ namespace TordeNia.Tests
             objSession.Host.SelectTab("Comments");
             objSession.WaitForScreen("Label: There are no comments or visit logs for this location. Be the first!");
 
-            // A failed request is said and the page stays.
+            // A failed request is shown and the page stays.
             AppSession.ServerDown = true;
             objSession.Host.SelectTab("Details");
             objSession.Host.SelectTab("Comments");

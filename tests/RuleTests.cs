@@ -52,10 +52,7 @@ namespace TordeNia.Tests
             Assert.True(objSession.Host.WaitFor(() => objSession.Host.Elements().OfType<ImageButton>().Count() == 4));
 
             // A failed request is shown the same way.
-            AppSession.ServerDown = true;
-            objSession.Host.Click(objSession.Host.Button("Submit"));
-            objSession.WaitForScreen("Label: Response status code does not indicate success: 404");
-            AppSession.ServerDown = false;
+            objSession.ClickWhileServerDown(objSession.Host.Button("Submit"));
             Assert.True(objSession.Host.Run(() => objSession.Host.Button("Submit").IsEnabled));
         }
 
