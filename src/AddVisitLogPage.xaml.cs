@@ -149,12 +149,11 @@ namespace TordeNia
 
             using (var db = new SQLite.SQLiteConnection(App.pstrDBFilePath))
             {
-                SQLite.SQLiteConnection connection = (SQLiteConnection)db;
-                connection.CreateTable<UserAccount>();
+                db.CreateTable<UserAccount>();
                 // Only the row with Id 1 that is marked logged in is read; if none matches,
                 // objUser keeps its default values and the request goes out with its default
                 // SessionID.
-                List<UserAccount> lstUsers = connection.Query<UserAccount>("select * from UserAccount where Id=1 AND LoggedIn=1");
+                List<UserAccount> lstUsers = db.Query<UserAccount>("select * from UserAccount where Id=1 AND LoggedIn=1");
                 if (lstUsers.Count() == 1)
                 {
                     objUser.Id = 1;
@@ -232,7 +231,7 @@ namespace TordeNia
                     Double dblFileProgress = 0.0;
                     lblFileUpload.IsVisible = true;
                     pbPhotoUpload.IsVisible = true;
-                    string strVisitPk = aryData[1].ToString();
+                    string strVisitPk = aryData[1];
 
                     
                     foreach (FileResult file in VisitLogImagesToAdd)
@@ -244,7 +243,7 @@ namespace TordeNia
                         try
                         {
                             result = await Client.UploadFileTaskAsync(App.pstrServerUrl + "/app/upload.php?user="
-                     + objUser.SessionID + "&visit=" + strVisitPk, "POST", file.FullPath.ToString());
+                     + objUser.SessionID + "&visit=" + strVisitPk, "POST", file.FullPath);
                         }
                         catch (Exception ex)
                         {

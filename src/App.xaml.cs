@@ -39,7 +39,7 @@ namespace TordeNia
                 TordeNia.MainPage.blnFullVersion = false;
             }
 
-            this.MainPage = (Page) new NavigationPage((Page) new MainPage());
+            this.MainPage = new NavigationPage(new MainPage());
         }
 
         public App(string strDBFilePath) : this()

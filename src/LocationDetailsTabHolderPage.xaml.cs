@@ -44,7 +44,7 @@ namespace TordeNia
                     ShowLoggedInMenu(true);
                     // Copies the stored session into the shared current user for pages opened from
                     // this one.
-                    objCurrentUser.SessionID = lstTemp[0].SessionID.ToString();
+                    objCurrentUser.SessionID = lstTemp[0].SessionID;
                 }
                 else
                 {

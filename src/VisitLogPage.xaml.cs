@@ -89,13 +89,12 @@ namespace TordeNia
                 // "<LineEnd>\r\n"; the empty piece after the last record's end is dropped. Each
                 // record must carry at least seven fields, or indexing up to [6] throws.
                 var LogList = result.Split(new[] { "<RecordEnd>\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                List<string> LogFieldList = new List<string>();
                 foreach (var Log in LogList)
                 {
                     // Field order per record: 0 id, 1 display name, 2 text, 3 own-log flag ("1"
                     // means the current user wrote it), 4 updated date, 5 visit date, 6 image
                     // block.
-                    LogFieldList = Log.Split(new[] { "<LineEnd>\r\n" }, StringSplitOptions.None).ToList();                            
+                    List<string> LogFieldList = Log.Split(new[] { "<LineEnd>\r\n" }, StringSplitOptions.None).ToList();                            
 
                     objVisitLog = new VisitLog();
                     objVisitLog.Id = Convert.ToInt32(LogFieldList[0]);
@@ -132,17 +131,15 @@ namespace TordeNia
 
                     if (LogFieldList[6] != "")
                     {
-                        var ImageFieldList = new List<string>();
                         // Images are split on "<VisitImageEnd>\r\n", and each image is split into
                         // file name and caption on "<VisitImageFieldEnd>\r\n".
-                        ImageFieldList = LogFieldList[6].Split(new[] { "<VisitImageEnd>\r\n" }, StringSplitOptions.None).ToList();
+                        var ImageFieldList = LogFieldList[6].Split(new[] { "<VisitImageEnd>\r\n" }, StringSplitOptions.None).ToList();
                         objVisitLog.VisitLogImages = new List<VisitLogImage>();
                         int count = 0;
                         foreach (string rawUrl in ImageFieldList)
                         {
                             count++;
-                            var rawFields = new List<String>();
-                            rawFields = rawUrl.Split(new[] { "<VisitImageFieldEnd>\r\n" }, StringSplitOptions.None).ToList();
+                            var rawFields = rawUrl.Split(new[] { "<VisitImageFieldEnd>\r\n" }, StringSplitOptions.None).ToList();
 
                             objVisitLogImage = new VisitLogImage();
                             objVisitLogImage.Id = 0;
