@@ -68,10 +68,8 @@ namespace TordeNia
 		{
 			// The toolbar text doubles as the login state, so this literal must match the one set
 			// in ShowLoggedInMenu.
-			var strText = TbiLogin.Text;
-
 			// opening login page
-			if (strText == "Login/Register")
+			if (TbiLogin.Text == "Login/Register")
 			{
 				Navigation.PushAsync(new LoginRegisterPage());
 			}
@@ -79,7 +77,7 @@ namespace TordeNia
 			else
 			{
 				// clear DB if remember isn't checked otherwise just update LoggedIn to false
-				var remember = false;
+				var blnRemoveUserAccount = false;
 				using (SQLiteConnection conn = new SQLiteConnection(App.pstrDBFilePath))
 				{
 					conn.CreateTable<UserAccount>();
@@ -90,7 +88,7 @@ namespace TordeNia
 					//if remember isn't checked then the account gets cleared
 					if (userAccounts.Count() > 0)
 					{
-						remember = true;
+						blnRemoveUserAccount = true;
 					}
 				}
 					
@@ -101,15 +99,15 @@ namespace TordeNia
 
 					// A deleted row means the next login starts from an empty account; otherwise
 					// the stored details stay and only LoggedIn is cleared.
-					if (remember == true)
+					if (blnRemoveUserAccount == true)
 					{
 						// clear DB
-						var userAccounts = conn.Query<UserAccount>("delete from UserAccount where Id=1");
+						conn.Query<UserAccount>("delete from UserAccount where Id=1");
 					}
 					else
 					{
 						// just update LoggedIn to false
-						var userAccounts = conn.Query<UserAccount>("update UserAccount set LoggedIn=0 where Id=1");
+						conn.Query<UserAccount>("update UserAccount set LoggedIn=0 where Id=1");
 					}
 				}
 

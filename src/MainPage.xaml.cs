@@ -110,7 +110,7 @@ namespace TordeNia
             {
                 //logout clicked
                 //check remember
-                bool blnRemember = false;
+                bool blnRemoveUserAccount = false;
                 using (SQLiteConnection conn = new SQLiteConnection(App.pstrDBFilePath))
                 {
                     conn.CreateTable<UserAccount>();
@@ -119,7 +119,7 @@ namespace TordeNia
                     if (intRemember > 0)
                     {
                         //dont remember me is set - so remove full login from device
-                        blnRemember = true;
+                        blnRemoveUserAccount = true;
                     }
                 }
 
@@ -130,7 +130,7 @@ namespace TordeNia
 
                     // Remember=0 means the account is deleted entirely. Otherwise only LoggedIn is
                     // cleared, and the stored account stays.
-                    if (blnRemember)
+                    if (blnRemoveUserAccount)
                     {
                         //remove login
                         conn.Query<Models.UserAccount>("delete from UserAccount where Id=1");
