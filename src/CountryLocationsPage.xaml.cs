@@ -33,13 +33,13 @@ namespace TordeNia
             // The shared list is cleared before the reload so the count check in the connectivity
             // handler sees it empty until results arrive.
             CountryLocationsTabHolderPage.locations.Clear();
-            RefreshCountryList();
+            RefreshLocationList();
         }
 
         /// <summary>
         /// Gets a list of TordeNia from a website by country
         /// </summary>
-        private void RefreshCountryList()
+        private void RefreshLocationList()
         {
             // The country Id goes into the query string; the posted values below are placeholders
             // the request sends alongside it.
@@ -133,7 +133,7 @@ namespace TordeNia
             // was offline, so a connectivity change retries it.
             if (CountryLocationsTabHolderPage.locations.Count < 1)
             {
-                RefreshCountryList();
+                RefreshLocationList();
             }
         }
 

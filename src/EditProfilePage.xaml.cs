@@ -246,9 +246,9 @@ namespace TordeNia
         {
             string strURI = App.pstrServerUrl + "/app/update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID;
 
-            var streamContent = await client.GetStringAsync(strURI);
+            var strContent = await client.GetStringAsync(strURI);
 
-            List<string> strArr = streamContent.Split(new[] { "<fieldend>" }, StringSplitOptions.None).ToList();
+            List<string> strArr = strContent.Split(new[] { "<fieldend>" }, StringSplitOptions.None).ToList();
 
             if (strArr[0] == "1")
             {

@@ -31,7 +31,7 @@ namespace TordeNia
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             CheckConnection();
             FilmLocationsTabHolderPage.locations.Clear();
-            RefreshFilmList();
+            RefreshLocationList();
         }
 
         protected override void OnDisappearing()
@@ -41,7 +41,7 @@ namespace TordeNia
             Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
         }
 
-        private void RefreshFilmList()
+        private void RefreshLocationList()
         {
             var strUrl = App.pstrServerUrl + "/app/list-locations.php?requestType=film&key=" + FilmLocationsTabHolderPage.objSelectedFilm.Id;
 
@@ -128,7 +128,7 @@ namespace TordeNia
             // offline.
             if (FilmLocationsTabHolderPage.locations.Count < 1)
             {
-                RefreshFilmList();
+                RefreshLocationList();
             }
         }
 

@@ -57,9 +57,9 @@ namespace TordeNia
                         await DisplayAlert("Location Required", "Permission to access your location is required to use the location features", "OK");
                     }
 
-                    var s = await CrossPermissions.Current.RequestPermissionAsync<LocationWhenInUsePermission>();
-                    if (s == PermissionStatus.Granted)
-                        status = s;
+                    var userResponse = await CrossPermissions.Current.RequestPermissionAsync<LocationWhenInUsePermission>();
+                    if (userResponse == PermissionStatus.Granted)
+                        status = userResponse;
                 }
 
                 //If permission is granted, then get locations
@@ -209,13 +209,13 @@ namespace TordeNia
             }
 
             // Move to the correct region
-            var ms = new MapSpan(new Position(Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLat, CultureInfo.InvariantCulture), Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLon, CultureInfo.InvariantCulture)),
+            var mapSpan = new MapSpan(new Position(Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLat, CultureInfo.InvariantCulture), Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.CentreLon, CultureInfo.InvariantCulture)),
                                     Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLat, CultureInfo.InvariantCulture),
                                     Convert.ToDouble(FilmLocationsTabHolderPage.objSelectedFilm.SpanLon, CultureInfo.InvariantCulture));
 
             // The spans are in degrees of the whole visible area. For example, a centre of 51.5,
             // -0.12 with spans of 0.2 shows roughly 51.4 to 51.6 latitude.
-            filmLocationsMap.MoveToRegion(ms);
+            filmLocationsMap.MoveToRegion(mapSpan);
 
         }
 

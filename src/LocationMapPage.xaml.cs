@@ -57,12 +57,12 @@ namespace TordeNia
                         await DisplayAlert("Location Required",
                             "Permission to access your location is required to use the location features", "OK");
                     }
-                    PermissionStatus s = await CrossPermissions.Current.RequestPermissionAsync<LocationWhenInUsePermission>();
+                    PermissionStatus userResponse = await CrossPermissions.Current.RequestPermissionAsync<LocationWhenInUsePermission>();
                     // The status changes only on a grant, so a refusal keeps the earlier
                     // non-granted value.
-                    if (s == PermissionStatus.Granted)
+                    if (userResponse == PermissionStatus.Granted)
                     {
-                        status = s;
+                        status = userResponse;
                     }
                 }
 

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TordeNia.Tests
 {
-    // The rules the jobs rest on, beyond each job's own path.
+    // The rules that the app's pages rest on, beyond each page's own test.
     public class RuleTests
     {
         [Fact]
