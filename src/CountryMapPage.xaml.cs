@@ -163,8 +163,8 @@ namespace TordeNia
                 using (SQLiteConnection db = new SQLiteConnection(App.pstrDBFilePath, true))
                 {
                     db.CreateTable<TordeNia.Models.CurrentBondLocation>();
-                    var Country = db.Query<TordeNia.Models.CurrentBondLocation>("SELECT * from CurrentBondLocation;");
-                    foreach (TordeNia.Models.CurrentBondLocation cl in Country)
+                    var queryLocations = db.Query<TordeNia.Models.CurrentBondLocation>("SELECT * from CurrentBondLocation;");
+                    foreach (TordeNia.Models.CurrentBondLocation item in queryLocations)
                     {
 
                     }
